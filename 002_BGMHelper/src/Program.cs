@@ -1,0 +1,21 @@
+using System.IO.MemoryMappedFiles;
+
+namespace BGMHelper
+{
+    class Program
+    {
+        /// <summary>
+        /// A missing or non-numeric parent id leaves 0, which disables parent watching.
+        /// </summary>
+        static void Main(string[] args)
+        {
+            var ags = new AppCommandLineArgs();
+            int parent_process_id = 0;
+            if(ags.TryGetValue("--parent-process-id",out string p_id))
+            {
+                int.TryParse(p_id, out parent_process_id);
+            }
+            PositionChecker.Start(parent_process_id);
+        }
+    }
+}

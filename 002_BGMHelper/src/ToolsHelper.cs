@@ -1,0 +1,38 @@
+using System;
+using System.Net.Http;
+
+namespace BGMHelper
+{
+    public class ToolsHelper
+    {
+        public static readonly string QueryUrl = "http://down.sample-host.example/bgm/bgmquery.php";
+        /// <summary>
+        /// Blocks on the async calls; any failure or non-success status yields an empty string,
+        /// never null.
+        /// </summary>
+        public static string HttpGetAsync(string url)
+        {
+            string resmsg = "";
+            try
+            {
+                var client = new HttpClient();
+                HttpResponseMessage response = client.GetAsync(url).Result;
+                if (response.IsSuccessStatusCode)
+                {
+                    resmsg = response.Content.ReadAsStringAsync().Result;
+                }
+                else
+                {
+                    Console.WriteLine(string.Format("StatusCode：{0}", response.StatusCode));
+                    resmsg = "";
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("HttpGetAsync Exception：" + e.Message);
+                resmsg = "";
+            }
+            return resmsg;
+        }
+    }
+}

@@ -160,6 +160,22 @@ namespace BGMHelper
         }
 
         /// <summary>
+        /// The double at the base of the process's module (by file name) plus offset; 0 when the
+        /// process has no such module.
+        /// </summary>
+        public Double GetDouble(string module, int offset)
+        {
+            foreach (ProcessModule item in Process.GetProcessById((Int32)ProcessID).Modules)
+            {
+                if (String.Equals(item.ModuleName, module, StringComparison.OrdinalIgnoreCase))
+                {
+                    return GetDouble(item.BaseAddress + offset);
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// Fills data in place, and its length sets how many bytes are read. The success path
         /// converts the first 8 bytes, so data needs at least 8.
         /// </summary>

@@ -15,6 +15,7 @@ namespace BGMHelper
             {
                 int.TryParse(p_id, out parent_process_id);
             }
+            System.Console.WriteLine($"BGMHelper Start With Parent ProcessId:{parent_process_id}");
             PositionChecker.Start(parent_process_id);
         }
     }

@@ -5,7 +5,7 @@ namespace BGMHelper
 {
     public class ToolsHelper
     {
-        public static readonly string QueryUrl = "http://down.sample-host.example/bgm/bgmquery.php";
+        public static readonly string QueryUrl = String.IsNullOrEmpty(Environment.GetEnvironmentVariable("BGM_QUERY_URL")) ? "http://down.sample-host.example/bgm/bgmquery.php" : Environment.GetEnvironmentVariable("BGM_QUERY_URL");
         /// <summary>
         /// Blocks on the async calls; any failure or non-success status yields an empty string,
         /// never null.

@@ -47,14 +47,17 @@ namespace Calabash.Common
 
         }
 
+        public InjectAttribute(Type keyType, string key) : this(LifetimeType.InstancePerDependency, keyType, key) { }
+
         /// <summary>
         /// key类型
         /// </summary>
-        public Type KeyType { get;}
+        public Type KeyType { get; set; }
+        public Type ServiceType { get => KeyType; set => KeyType = value; }
         /// <summary>
         /// 注入Key值
         /// </summary>
-        public string Key { get; }
+        public string Key { get; set; }
         /// <summary>
         /// 注入类型
         /// </summary>

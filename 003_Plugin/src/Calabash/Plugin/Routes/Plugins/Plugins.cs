@@ -1,0 +1,3 @@
+namespace Calabash.Plugin.Routes.Plugins
+{
+}

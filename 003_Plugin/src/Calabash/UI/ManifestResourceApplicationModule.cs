@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -17,18 +16,19 @@ namespace Calabash.UI
         private readonly Assembly assembly;
         private readonly string module_root;
         private readonly string views;
-        private readonly Lazy<List<ResourceDictionary>> resources;
+        private readonly string styles;
+        private List<ResourceDictionary> resources;
 
         public ManifestResourceApplicationModule(Assembly assembly, string moduleId, string root, string styles, string views)
         {
             this.assembly = assembly;
             this.views = views;
+            this.styles = styles;
             module_root = root + "/" + moduleId + "/";
-            resources = new Lazy<List<ResourceDictionary>>(() =>
-                ManifestResourceDictionariesProvider.Dictionaries(assembly, module_root + styles + "/").ToList());
         }
 
-        public IEnumerable<ResourceDictionary> Resources => resources.Value;
+        public IEnumerable<ResourceDictionary> Resources =>
+            resources ?? (resources = ManifestResourceDictionariesProvider.Dictionaries(assembly, module_root + styles + "/").ToList());
 
         public FrameworkElement CreateUIElement(string resourceName)
         {

@@ -14,15 +14,18 @@ namespace Calabash.UI
     /// </summary>
     public class ManifestResourceDictionariesProvider : IResourceDictionaryProvider
     {
-        private readonly Lazy<List<ResourceDictionary>> resources;
+        private readonly Assembly[] assemblies;
+        private readonly string prefix;
+        private List<ResourceDictionary> resources;
 
         public ManifestResourceDictionariesProvider(Assembly[] assemblies, string root, string styles)
         {
-            resources = new Lazy<List<ResourceDictionary>>(() => assemblies
-                .SelectMany(p => Dictionaries(p, root + "/" + styles + "/")).ToList());
+            this.assemblies = assemblies;
+            prefix = root + "/" + styles + "/";
         }
 
-        public IEnumerable<ResourceDictionary> Resources => resources.Value;
+        public IEnumerable<ResourceDictionary> Resources =>
+            resources ?? (resources = assemblies.SelectMany(p => Dictionaries(p, prefix)).ToList());
 
         internal static IEnumerable<ResourceDictionary> Dictionaries(Assembly assembly, string prefix)
         {

@@ -4,6 +4,7 @@ using Calabash.Common;
 
 namespace Calabash.App.Common
 {
+    [Inject(LifetimeType.Singleton)]
     public class StartupController : IStartupController
     {
         private delegate bool message_handler(IntPtr msg);

@@ -7,6 +7,8 @@ namespace Plugin.UI
   {
     public abstract void Register();
 
+    protected RoutedUICommand Register(string name, ExecutedRoutedEventHandler Exectued) => Register(name, Exectued, null);
+
     protected RoutedUICommand Register(string name, ExecutedRoutedEventHandler Exectued, CanExecuteRoutedEventHandler CanExectue)
     {
       // The owner type and the class binding both use Window, so the command works in every window

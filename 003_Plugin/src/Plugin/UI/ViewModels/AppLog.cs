@@ -10,6 +10,7 @@ namespace Plugin.UI.ViewModels
 {
     using Calabash.Common;
     using Calabash.UI;
+    using Calabash.UI.Common;
     using Plugin.Abstract;
     using Plugin.Abstract.Services;
     using Plugin.Abstract.Setting;

@@ -31,13 +31,14 @@ namespace Plugin.UI.ViewModels
         private bool isLogin;
         private bool isEnabled;
 
-        public HotKeyView(ILoggerProvider loggerProvider, IUserService userService, IHotKeyService hotKeyService, ISysSettingService sysSettingService, IAppLogDispatcher appLogDispatcher)
+        public HotKeyView(ILoggerProvider loggerProvider, IUserService userService, IHotKeyService hotKeyService, ISysSettingService sysSettingService, IAppLogDispatcher appLogDispatcher, IMessageBoxHelper messageBoxHelper)
         {
             this.logger = loggerProvider.GetLogger(this.GetType().Name);
             this.userService = userService;
             this.hotKeyService = hotKeyService;
             this.sysSettingService = sysSettingService;
             this.appLogDispatcher = appLogDispatcher;
+            this.messageBoxHelper = messageBoxHelper;
             // Captured before subscribing so the initial registration below uses the login state
             // at construction time.
             this.isLogin = userService.IsLogin;

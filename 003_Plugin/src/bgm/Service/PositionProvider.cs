@@ -36,6 +36,15 @@ namespace bgm.Service
 
         private void Init()
         {
+            try
+            {
+                processMemory = MemoryMappedFile.CreateOrOpen(PLATFORM_PROCESS_INFO, 1024);
+                positionMemory = MemoryMappedFile.CreateOrOpen(PLATFORM_POSITION_INFO, 1024);
+            }
+            catch (Exception ex)
+            {
+                logger.Error("Create Memory Exception:" + ex.Message);
+            }
         }
 
         /// <summary>

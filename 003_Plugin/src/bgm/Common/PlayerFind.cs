@@ -44,7 +44,10 @@ namespace bgm.Common
         /// </summary>
         public string Platform { get; set; } = "";
 
-        private (string type, IntPtr hwnd) Find()
+        /// <summary>
+        /// The first player type that has a running process, with its processes.
+        /// </summary>
+        private (string type, Process[] processes) Find()
         {
             for (int i = 0; i < players.GetLength(0); i++)
             {
@@ -52,14 +55,13 @@ namespace bgm.Common
                 {
                     continue;
                 }
-                // A player runs several processes; only one of them owns the main window.
-                var hwnd = Process.GetProcessesByName(players[i, 1]).Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
-                if (hwnd != IntPtr.Zero)
+                var processes = Process.GetProcessesByName(players[i, 1]);
+                if (processes.Length > 0)
                 {
-                    return (players[i, 0], hwnd);
+                    return (players[i, 0], processes);
                 }
             }
-            return ("", IntPtr.Zero);
+            return ("", new Process[0]);
         }
 
         public string GetMusicType()
@@ -67,9 +69,12 @@ namespace bgm.Common
             return Find().type;
         }
 
+        /// <summary>
+        /// The player's main window; a player runs several processes and only one of them owns it.
+        /// </summary>
         public IntPtr FindHander()
         {
-            return Find().hwnd;
+            return Find().processes.Select(p => p.MainWindowHandle).FirstOrDefault(h => h != IntPtr.Zero);
         }
 
         public string FindTitle(IntPtr hwnd)

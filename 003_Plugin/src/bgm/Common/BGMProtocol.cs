@@ -54,7 +54,7 @@ namespace bgm.Common
         /// <summary>
         /// LRC text to (time in ms, line) pairs, ordered by time. A line may carry several times.
         /// </summary>
-        public static List<KeyValuePair<double, string>> ParseLrc(string lrc)
+        protected static List<KeyValuePair<double, string>> ParseLrc(string lrc)
         {
             var lines = new List<KeyValuePair<double, string>>();
             foreach (string line in (lrc ?? "").Split('\n'))
@@ -77,7 +77,7 @@ namespace bgm.Common
         /// <summary>
         /// The last line whose time is not after now (ms), or "".
         /// </summary>
-        public static string GetLineAt(List<KeyValuePair<double, string>> lines, double now)
+        protected static string GetLineAt(List<KeyValuePair<double, string>> lines, double now)
         {
             string text = "";
             foreach (var line in lines)
@@ -96,7 +96,8 @@ namespace bgm.Common
         private List<KeyValuePair<double, string>> transLines = new List<KeyValuePair<double, string>>();
 
         /// <summary>
-        /// The lyric line and its translation at now (ms). The lyric is asked for once per song.
+        /// The lyric line and its translation at now (ms). The lyric is asked for once per song,
+        /// again only when the service could not be reached.
         /// </summary>
         protected string GetLyricLine(string player, string title, string id, double now, ref string transLyric)
         {
@@ -105,13 +106,15 @@ namespace bgm.Common
             {
                 JObject answer = string.IsNullOrEmpty(id) ? Query("action", "lyric", "player", player, "title", title)
                     : Query("action", "lyric", "player", player, "title", title, "id", id);
-                if (answer == null || (int?)answer["code"] != 0)
+                if (answer == null)
                 {
                     return "";
                 }
+                // An error answer means the song has no lyric: it is not asked again.
+                bool ok = (int?)answer["code"] == 0;
                 lyricKey = key;
-                lyricLines = ParseLrc((string)answer["lyric"]);
-                transLines = ParseLrc((string)answer["trans"]);
+                lyricLines = ParseLrc(ok ? (string)answer["lyric"] : "");
+                transLines = ParseLrc(ok ? (string)answer["trans"] : "");
             }
             transLyric = GetLineAt(transLines, now);
             return GetLineAt(lyricLines, now);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -8,10 +7,10 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Calabash.App.Common;
 using Calabash.Common;
-using Microsoft.Extensions.Configuration;
-using Newtonsoft.Json;
-using Plugin.Abstract;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Xunit;
 using bgm.Abstract;
 using bgm.Common;
@@ -37,24 +36,31 @@ namespace Plugin.Tests.Bgm
             Assert.Equal(new[] { "Song", "", "", "", "" }, Read("Old#old line# #(00:01/00:02)"));
         }
 
+        /// <summary>
+        /// The app's container, with its data in a folder of its own.
+        /// </summary>
+        private static IHost Host() => Program.BuildHost(new[] { "--app:data_folder=" + Directory.CreateTempSubdirectory().FullName, "--app:http_port=0" });
+
         [Fact]
         public void AppConfigPersistsAndRestores()
         {
-            var fakes = new Fakes();
-            var config = fakes.AppConfig();
+            using var host = Host();
+            var config = host.Services.GetRequiredService<IAppConfig>();
             config.TranslationMode = 2;
             config.ProgressMode = 1;
             config.PlatformMode = 3;
             config.TipMode = 1;
             config.IsConfigured = true;
-            Assert.True(Eventually(() => fakes.AppConfig().PlatformMode == 3));
-            var loaded = fakes.AppConfig();
+            // A new instance reads the file that the first one saved.
+            Func<AppConfig> load = () => ActivatorUtilities.CreateInstance<AppConfig>(host.Services);
+            Assert.True(Eventually(() => load().PlatformMode == 3));
+            var loaded = load();
             Assert.Equal(new[] { 2, 1, 3, 1 }, new[] { loaded.TranslationMode, loaded.ProgressMode, loaded.PlatformMode, loaded.TipMode });
             Assert.True(loaded.IsReady && loaded.IsConfigured);
 
             loaded.RestoreConfig();
-            Assert.True(Eventually(() => fakes.AppConfig().PlatformMode == 0));
-            var restored = fakes.AppConfig();
+            Assert.True(Eventually(() => load().PlatformMode == 0));
+            var restored = load();
             Assert.Equal(new[] { 0, 0, 0, 0 }, new[] { restored.TranslationMode, restored.ProgressMode, restored.PlatformMode, restored.TipMode });
             Assert.True(restored.IsConfigured);
         }
@@ -62,8 +68,9 @@ namespace Plugin.Tests.Bgm
         [Fact]
         public void ShowServiceTextFollowsTheModes()
         {
-            var config = new Fakes().AppConfig();
-            var show = new BgmShowService(null, config, null);
+            using var host = Host();
+            var config = host.Services.GetRequiredService<IAppConfig>();
+            var show = (BgmShowService)host.Services.GetRequiredService<IBgmShowService>();
             var song = new MusicInfoChagedArgs("QQ音乐", "Song", "line", "译", "(01:01/04:06)");
             var none = new MusicInfoChagedArgs("", "请打开支持的播放器, 这里将显示歌名", "请打开支持的播放器, 这里将显示歌词", "", "");
             Assert.Equal("Song\nline", show.GetText(song));
@@ -80,28 +87,32 @@ namespace Plugin.Tests.Bgm
         [Fact]
         public void CheckCurrentMusicPublishesWhatTheHelperGives()
         {
-            var fakes = new Fakes();
-            var core = new MusicCore(fakes, fakes, fakes, null, null);
+            using var host = Host();
+            var bus = host.Services.GetRequiredService<IMessageBus>();
+            var published = new BlockingCollection<string[]>();
+            bus.Subscre<CurrentMusicInfo>(info => published.Add(new[] { info.PlayerType, info.Title, info.Lyric, info.Trans, info.Progress }), 0);
+            var helper = new Helper();
+            var core = new MusicCore(host.Services.GetRequiredService<ILoggerProvider>(), helper, bus, null, null);
             core.CheckCurrentMusic();
-            Assert.Equal(new[] { "", "", "", "", "" }, fakes.Published.Take());
+            Assert.Equal(new[] { "", "", "", "", "" }, published.Take());
 
             // A process named as a player: foobar2000.
-            string dir = Directory.CreateTempSubdirectory().FullName;
-            File.Copy("/bin/sleep", Path.Combine(dir, "foobar2000"));
-            File.SetUnixFileMode(Path.Combine(dir, "foobar2000"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
-            using var player = Process.Start(Path.Combine(dir, "foobar2000"), "60");
+            string player = Path.Combine(Directory.CreateTempSubdirectory().FullName, "foobar2000");
+            File.Copy("/bin/sleep", player);
+            File.SetUnixFileMode(player, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            using var process = Process.Start(player, "60");
             try
             {
-                fakes.Music = new[] { "Song", "line", "译", "(00:01/00:02)", "" };
+                helper.Music = new[] { "Song", "line", "译", "(00:01/00:02)", "" };
                 core.CheckCurrentMusic();
-                Assert.Equal(new[] { "foobar2000", "Song", "line", "译", "(00:01/00:02)" }, fakes.Published.Take());
+                Assert.Equal(new[] { "foobar2000", "Song", "line", "译", "(00:01/00:02)" }, published.Take());
 
-                fakes.Music = new[] { "该播放器暂时不支持歌名显示，只支持桌面歌词", "该播放器暂时不支持歌词显示，只支持桌面歌词", "", "", "" };
+                helper.Music = new[] { "该播放器暂时不支持歌名显示，只支持桌面歌词", "该播放器暂时不支持歌词显示，只支持桌面歌词", "", "", "" };
                 core.CheckCurrentMusic();
-                Assert.Equal(new[] { "foobar2000", "", "", "", "" }, fakes.Published.Take());
+                Assert.Equal(new[] { "foobar2000", "", "", "", "" }, published.Take());
 
                 // The polling loop: an empty title gives the placeholders.
-                fakes.Music = new[] { "", "", "", "", "" };
+                helper.Music = new[] { "", "", "", "", "" };
                 var changed = new TaskCompletionSource<MusicInfoChagedArgs>();
                 core.MusicInfoChanged += (s, e) => changed.TrySetResult(e);
                 core.Start();
@@ -111,7 +122,7 @@ namespace Plugin.Tests.Bgm
             }
             finally
             {
-                player.Kill();
+                process.Kill();
             }
         }
 
@@ -163,38 +174,12 @@ namespace Plugin.Tests.Bgm
             return done();
         }
 
-        private class Fakes : ILoggerProvider, ILogger, IAppConfigure, ISerializableService, IMessageBus, IBgmHelper
+        /// <summary>
+        /// Helper 001's answer, as the test sets it.
+        /// </summary>
+        private class Helper : IBgmHelper
         {
-            public string ApplicationDataPath { get; } = Directory.CreateTempSubdirectory().FullName;
-            public int HttpPort => 0;
             public string[] Music = { "", "", "", "", "" };
-            public BlockingCollection<string[]> Published = new BlockingCollection<string[]>();
-
-            public AppConfig AppConfig()
-            {
-                var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string> { ["bgm:QQ"] = "123456" }).Build();
-                return new AppConfig(this, this, this, configuration);
-            }
-
-            public ILogger GetLogger(string name) => this;
-            public void Debug(string message) { }
-            public void Warn(string message) { }
-            public void Error(string message) { }
-
-            public Task<U> Load<U>(string filePath, JsonSerializerSettings settings)
-                => Task.FromResult(JsonConvert.DeserializeObject<U>(File.ReadAllText(filePath), settings));
-            public Task Save<T>(T obj, string filePath, JsonSerializerSettings settings)
-            {
-                File.WriteAllText(filePath, JsonConvert.SerializeObject(obj, settings));
-                return Task.CompletedTask;
-            }
-
-            public void Subscre<T>(Action<T> handler, int priority) { }
-            public void Publish<T>(T message)
-            {
-                if (message is CurrentMusicInfo info)
-                    Published.Add(new[] { info.PlayerType, info.Title, info.Lyric, info.Trans, info.Progress });
-            }
 
             public void GetMusic(ref string title, ref string lyric, ref string trans, ref string nextLyric, ref string progress)
             {

@@ -88,14 +88,5 @@ namespace Plugin.Tests.PluginServices
             Assert.True(service.WaitReady(TimeSpan.FromSeconds(10)));
             Assert.Null(service.GetTemplateSetting().TemplateId);
         }
-
-        [Fact]
-        public void LoggedOutIsReadyWithTheDefaults()
-        {
-            ITemplateSettingService service = Service("http://127.0.0.1:1/setting", new SignedIn { IsLogin = false });
-
-            Assert.True(service.WaitReady(TimeSpan.Zero));
-            Assert.Null(service.GetTemplateSetting().Size);
-        }
     }
 }

@@ -80,10 +80,7 @@ namespace Plugin.Tests.PluginServices
         public IEnumerable<T> GetServices<T>() => Enumerable.Empty<T>();
         public HttpClient CreateClient(string name) => new HttpClient();
 
-        public static IAppCommandLineArgs Args(int serverPort) => new CommandLine { { "--server-port", serverPort.ToString() } };
-
-        private sealed class CommandLine : Dictionary<string, string>, IAppCommandLineArgs
-        {
-        }
+        /// <summary>The program's argument map, as with "--server-port=&lt;port&gt;".</summary>
+        public static IAppCommandLineArgs Args(int serverPort) => new AppCommandLineArgs(new[] { "--server-port=" + serverPort });
     }
 }

@@ -256,6 +256,49 @@ namespace bgm.Common
     }
 
     /// <summary>
+    /// A reader whose position and length are read at the address the lyric service gives (or at
+    /// the module and position it is handed), with the lyric of its title.
+    /// </summary>
+    public abstract class LyricPlayer : BGMProtocol
+    {
+        private int processID;
+        private string musicTitle = "";
+        private readonly string player;
+        private readonly string musicType;
+        private readonly string module;
+        private readonly string position;
+
+        protected LyricPlayer(string player, string musicType, string module = null, string position = null)
+        {
+            this.player = player;
+            this.musicType = musicType;
+            this.module = module;
+            this.position = position;
+        }
+
+        public override event EventHandler<DefaultVersionArgs> DefaultVersionHanlder;
+
+        public override bool SetProcess(int processID)
+        {
+            this.processID = processID;
+            return true;
+        }
+
+        public override bool SetMusicTitle(string title)
+        {
+            musicTitle = title;
+            return true;
+        }
+
+        public override string GetLyricNow(ref string transLyric, ref double max, ref double now)
+        {
+            return ReadLyricNow(player, musicType, processID, musicTitle, ref transLyric, ref max, ref now, DefaultVersionHanlder, module, position);
+        }
+
+        public override int ProcessId => processID;
+    }
+
+    /// <summary>
     /// Carries a player type and a download link. MusicCore ignores the event when either one is
     /// empty.
     /// </summary>

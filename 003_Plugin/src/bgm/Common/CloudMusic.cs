@@ -8,28 +8,10 @@ namespace bgm.Common
     /// version is supported. When that can't be read here, MusicCore hands in the helper's position
     /// and the latest song of the player's database.
     /// </summary>
-    public class CloudMusic : BGMProtocol
+    public class CloudMusic : LyricPlayer
     {
-        private int processID;
-        private string musicTitle = "";
-
-        public override event EventHandler<DefaultVersionArgs> DefaultVersionHanlder;
-
-        public override bool SetProcess(int processID)
+        public CloudMusic() : base("cloudmusic", "网易云音乐", "cloudmusic.dll", "7F79A0")
         {
-            this.processID = processID;
-            return true;
-        }
-
-        public override bool SetMusicTitle(string title)
-        {
-            musicTitle = title;
-            return true;
-        }
-
-        public override string GetLyricNow(ref string transLyric, ref double max, ref double now)
-        {
-            return ReadLyricNow("cloudmusic", "网易云音乐", processID, musicTitle, ref transLyric, ref max, ref now, DefaultVersionHanlder, "cloudmusic.dll", "7F79A0");
         }
 
         /// <summary>
@@ -49,7 +31,5 @@ namespace bgm.Common
                 return "";
             }
         }
-
-        public override int ProcessId => processID;
     }
 }

@@ -1,34 +1,12 @@
-using System;
-
 namespace bgm.Common
 {
     /// <summary>
     /// QQ音乐: position and length from its memory, at the address the lyric service gives.
     /// </summary>
-    public class QQMusic : BGMProtocol
+    public class QQMusic : LyricPlayer
     {
-        private int processID;
-        private string musicTitle = "";
-
-        public override event EventHandler<DefaultVersionArgs> DefaultVersionHanlder;
-
-        public override bool SetProcess(int processID)
+        public QQMusic() : base("qqmusic", "QQ音乐")
         {
-            this.processID = processID;
-            return true;
         }
-
-        public override bool SetMusicTitle(string title)
-        {
-            musicTitle = title;
-            return true;
-        }
-
-        public override string GetLyricNow(ref string transLyric, ref double max, ref double now)
-        {
-            return ReadLyricNow("qqmusic", "QQ音乐", processID, musicTitle, ref transLyric, ref max, ref now, DefaultVersionHanlder);
-        }
-
-        public override int ProcessId => processID;
     }
 }

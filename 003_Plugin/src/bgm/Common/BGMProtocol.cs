@@ -130,7 +130,8 @@ namespace bgm.Common
             string version;
             try
             {
-                version = Process.GetProcessById(processId).MainModule.FileVersionInfo.FileVersion;
+                var info = Process.GetProcessById(processId).MainModule.FileVersionInfo;
+                version = $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}";
             }
             catch (Exception)
             {

@@ -76,6 +76,13 @@ namespace bgm.Service
                     }
                     string name = player.GetMusicType();
                     string windowTitle = player.FindTitle(hwnd);
+                    if (name == "汽水音乐")
+                    {
+                        // 001 has no reader for it: it would hand the pid to the reader of the player before.
+                        Write(processMemory, "");
+                        title = windowTitle;
+                        return;
+                    }
                     GetWindowThreadProcessId(hwnd, out int pid);
                     string bit = Is32BitProcess(pid) ? "x86" : "x64";
                     Write(processMemory, $"{name}#{windowTitle}#{pid}#{bit}");

@@ -71,6 +71,7 @@ namespace Plugin.Tests.Calabash
             Assert.Same(services.GetRequiredService<ISysSettingService>(), provider.GetService<ISysSettingService>());
             Assert.Null(provider.GetService<IFormatProvider>());
             Assert.Null(provider.GetService<IViewModel>("no.such.view"));
+            Assert.NotSame(Assert.IsType<global::bgm.UI.ViewModels.MessageBox>(provider.GetService<IViewModel>("bgm.messagebox")), provider.GetService<IViewModel>("bgm.messagebox"));
             Assert.Contains(provider.GetServices<Microsoft.Extensions.Hosting.IHostedService>(), p => p.GetType().Name == "GenericWebHostService");
 
             services.GetRequiredService<ILoggerProvider>().GetLogger("test").Error("written");

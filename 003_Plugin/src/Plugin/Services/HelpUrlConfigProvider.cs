@@ -3,8 +3,7 @@ using Microsoft.Extensions.Configuration;
 using Plugin.Abstract;
 using Plugin.Abstract.Services;
 using Plugin.Common;
-using System;
-using System.Threading;
+using System.Threading.Tasks;
 
 namespace Plugin.Services
 {
@@ -13,33 +12,24 @@ namespace Plugin.Services
     /// read, also when reading failed; Source is null then.
     /// </summary>
     [Inject(LifetimeType.Singleton)]
-    internal class HelpUrlConfigProvider : IHelpUrlConfigProvider
+    internal class HelpUrlConfigProvider : SourceReadyService<IResource>, IHelpUrlConfigProvider
     {
-        private readonly ManualResetEvent readyEvent = new ManualResetEvent(false);
+        private readonly IConfiguration configuration;
 
-        public HelpUrlConfigProvider(ILoggerProvider loggerProvider, IConfiguration configuration)
+        public HelpUrlConfigProvider(ILoggerProvider loggerProvider, IConfiguration configuration) : base(loggerProvider.GetLogger(nameof(HelpUrlConfigProvider)))
         {
-            try
-            {
-                var resource = new Resource();
-                foreach (var item in configuration.GetSection("help_urls").GetChildren())
-                {
-                    resource[item.Key] = item.Value;
-                }
-                Source = resource;
-            }
-            catch (Exception e)
-            {
-                loggerProvider.GetLogger(nameof(HelpUrlConfigProvider)).Error("load help urls err. msg " + e.Message);
-            }
-            readyEvent.Set();
+            this.configuration = configuration;
+            QuerySource();
         }
 
-        public IResource Source { get; }
-
-        public bool WaitReady(TimeSpan? timeout = null)
+        public override Task<IResource> Query()
         {
-            return timeout == null ? readyEvent.WaitOne() : readyEvent.WaitOne(timeout.Value);
+            var resource = new Resource();
+            foreach (var item in configuration.GetSection("help_urls").GetChildren())
+            {
+                resource[item.Key] = item.Value;
+            }
+            return Task.FromResult<IResource>(resource);
         }
     }
 }

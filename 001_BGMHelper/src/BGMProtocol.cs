@@ -117,7 +117,7 @@ namespace BGMHelper
         }
 
         /// <summary>
-        /// Asks the lyric service (LYRIC_SERVICE.md): its answer's JSON object, or null for an
+        /// Asks the lyric service (README, its two requests): its answer's JSON object, or null for an
         /// empty body, one that is not JSON, or not an object. Empty values stay out of the query.
         /// </summary>
         protected JsonElement? Query(string action, string player, params string[] pairs)

@@ -79,8 +79,9 @@ namespace bgm.Service
                     if (name == "汽水音乐")
                     {
                         // 001 has no reader for it: it would hand the pid to the reader of the player before.
+                        // No title or lyric: the player shows desktop lyrics only.
                         Write(processMemory, "");
-                        title = windowTitle;
+                        title = lyric = "";
                         return;
                     }
                     GetWindowThreadProcessId(hwnd, out int pid);

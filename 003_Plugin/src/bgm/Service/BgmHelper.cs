@@ -75,7 +75,6 @@ namespace bgm.Service
                         return;
                     }
                     string name = player.GetMusicType();
-                    string windowTitle = player.FindTitle(hwnd);
                     if (name == "汽水音乐")
                     {
                         // 001 has no reader for it: it would hand the pid to the reader of the player before.
@@ -84,6 +83,7 @@ namespace bgm.Service
                         title = lyric = "";
                         return;
                     }
+                    string windowTitle = player.FindTitle(hwnd);
                     GetWindowThreadProcessId(hwnd, out int pid);
                     string bit = Is32BitProcess(pid) ? "x86" : "x64";
                     Write(processMemory, $"{name}#{windowTitle}#{pid}#{bit}");

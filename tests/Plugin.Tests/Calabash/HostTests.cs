@@ -203,13 +203,14 @@ namespace Plugin.Tests.Calabash
         class Handler : IWebSocketMessageHandler
         {
             public readonly TaskCompletionSource<string> Received = new TaskCompletionSource<string>();
+            public readonly TaskCompletionSource Closed = new TaskCompletionSource();
             public void OnClientConnect(IWebSocketClient client) { }
             public void OnCleintData(IWebSocketClient client, byte[] data, MessageType msgType)
             {
                 Received.TrySetResult(msgType + " " + Encoding.UTF8.GetString(data));
                 client.Send(Encoding.UTF8.GetBytes("pong"), MessageType.Text);
             }
-            public void OnClientClosed(IWebSocketClient client) { }
+            public void OnClientClosed(IWebSocketClient client) => Closed.TrySetResult();
         }
 
         [Fact]
@@ -237,6 +238,17 @@ namespace Plugin.Tests.Calabash
                 var buffer = new byte[16];
                 var reply = await client.ReceiveAsync(buffer, CancellationToken.None);
                 Assert.Equal("pong", Encoding.UTF8.GetString(buffer, 0, reply.Count));
+
+                // A client that closed leaves no socket behind: stopping the app still closes the open one.
+                await client.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                await handler.Closed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                using var open = new ClientWebSocket();
+                await open.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/ws/music"), CancellationToken.None);
+                var stopping = Task.Run(() => host.Services.GetRequiredService<IHostApplicationLifetime>().StopApplication());
+                reply = await open.ReceiveAsync(buffer, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Equal(WebSocketMessageType.Close, reply.MessageType);
+                await open.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                await stopping.WaitAsync(TimeSpan.FromSeconds(5));
             }
             finally
             {

@@ -99,10 +99,11 @@ namespace Plugin.Services
             if (!this.userService.IsReady)
                 return;
             // While a post is running, only the newest settings are kept; earlier pending ones are
-            // overwritten.
+            // overwritten. They are stored before the counter moves, so a post that ends in
+            // between re-posts these and not older ones.
+            this.tempSettings = settings;
             if (Interlocked.Increment(ref this.saving) > 1)
             {
-                this.tempSettings = settings;
                 return;
             }
             Task.Run(() =>

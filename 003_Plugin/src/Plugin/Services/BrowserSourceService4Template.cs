@@ -98,8 +98,9 @@ namespace Plugin.Services
         {
             // True only on an exact match of the sets: duplicate OBS ids are collapsed, but an
             // extra or missing id makes it false. For example, expected {a,b} and OBS {b,a,a}
-            // match, while OBS {a,b,c} does not.
-            if (exist_source_list.Select(p => p.SourceId).Distinct().OrderBy(p => p).ToList().SequenceEqual(this.sourceIds))
+            // match, while OBS {a,b,c} does not. A null list, as SetSourceRegisterList also
+            // allows, matches nothing.
+            if (exist_source_list != null && exist_source_list.Select(p => p.SourceId).Distinct().OrderBy(p => p).ToList().SequenceEqual(this.sourceIds))
             {
                 return true;
             }
@@ -113,8 +114,12 @@ namespace Plugin.Services
             {
                 return;
             }
-            this.sourceRegisterList.Clear();
-            this.sourceRegisterList.AddRange(source_list);
+            // Locked, because SetSourceSetting's task reads the list on another thread.
+            lock (this.sourceRegisterList)
+            {
+                this.sourceRegisterList.Clear();
+                this.sourceRegisterList.AddRange(source_list);
+            }
         }
 
         protected override void OnSourceListChanged(object sender, System.Collections.Generic.IEnumerable<ISourceRegister> source_list)
@@ -206,7 +211,9 @@ namespace Plugin.Services
                 {
                     return false;
                 }
-                var yes = this.SourceIsExist(this.sourceRegisterList);
+                bool yes;
+                lock (this.sourceRegisterList)
+                    yes = this.SourceIsExist(this.sourceRegisterList);
                 var count = 0;
                 // With the pre-increment this gives at most 9 retries of 100 ms.
                 while (!yes && (++count) < 10)

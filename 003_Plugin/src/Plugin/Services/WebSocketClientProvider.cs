@@ -90,10 +90,10 @@ namespace Plugin.Services
         protected abstract Task SendWhenConnect();
 
         /// <summary>
-        /// async void: exceptions outside the try are not observable, and receive_task completes at
-        /// the first await, not when the loop ends.
+        /// receive_task completes when the loop and EndReceiveHandler have run, and StopAsync
+        /// awaits it.
         /// </summary>
-        private async void Receive()
+        private async Task Receive()
         {
             var buffer = new byte[1024 * 4];
             MemoryStream ms = new MemoryStream();

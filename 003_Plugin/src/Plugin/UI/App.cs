@@ -170,7 +170,7 @@ namespace Plugin.UI
     }
 
     /// <summary>
-    /// Blocks the calling thread until the Activated event fires.
+    /// Returns whether the Activated event fired while the window was shown and activated.
     /// </summary>
     public virtual bool ShowMainWindow()
     {
@@ -191,11 +191,12 @@ namespace Plugin.UI
         {
           Current.Dispatcher?.Invoke(() => MainWindow.Topmost = false);
         });
-        // Invoked on the dispatcher thread, so this wait returns only if Activated is raised
-        // during Show or Activate above.
-        actived.WaitOne();
+        // Invoked on the dispatcher thread, so Activated can only have been raised during Show or
+        // Activate above; waiting any longer would block the thread that would raise it.
+        var isActived = actived.WaitOne(0);
+        MainWindow.Activated -= on_actived;
         actived.Dispose();
-        return true;
+        return isActived;
       }
     }
 
@@ -248,7 +249,7 @@ namespace Plugin.UI
           pingWaitHandle = new EventWaitHandle(true, EventResetMode.AutoReset, exitEventName);
         }
         pingWaitHandle.WaitOne();
-        Current.Shutdown();
+        Dispatcher.Invoke(() => { Shutdown(); });
       });
     }
 

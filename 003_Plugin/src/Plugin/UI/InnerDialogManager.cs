@@ -176,10 +176,11 @@ namespace Plugin.UI
 
                 okButton.Click += (s, e) =>
                 {
-                    // The callback runs before the close starts, while this dialog is still on top
-                    // of its stack.
-                    callback?.Invoke(true);
+                    // The close starts before the callback runs, while this dialog is still on top
+                    // of its stack, so a follow-up dialog that the callback opens with the same id
+                    // stays open.
                     CloseDialog(dialogId);
+                    callback?.Invoke(true);
                 };
 
                 buttonsPanel.Children.Add(okButton);
@@ -201,8 +202,8 @@ namespace Plugin.UI
 
                 cancelButton.Click += (s, e) =>
                 {
-                    callback?.Invoke(false);
                     CloseDialog(dialogId);
+                    callback?.Invoke(false);
                 };
 
                 buttonsPanel.Children.Add(cancelButton);
@@ -274,10 +275,9 @@ namespace Plugin.UI
             // 从对话框堆栈中移除此对话框
             if (_dialogStacks.TryGetValue(dialogId, out var stack) && stack.Count > 0)
             {
-                // A state is removed only while it is still the top of its stack. If another
-                // dialog with the same id was pushed during the fade-out, this call leaves both
-                // the stack and this overlay as they are.
-                if (stack.Peek() == state)
+                // A state is removed wherever it is in its stack, so one that was still fading out
+                // when another dialog with the same id was pushed goes too.
+                if (stack.Contains(state))
                 {
                     overlayGrid.Children.Clear();
 
@@ -288,7 +288,9 @@ namespace Plugin.UI
                     }
 
                     // 弹出当前对话框
-                    stack.Pop();
+                    var rest = stack.Where(s => s != state).Reverse().ToList();
+                    stack.Clear();
+                    rest.ForEach(stack.Push);
 
                     // 如果堆栈为空，则完全清理它
                     if (stack.Count == 0)
@@ -410,9 +412,12 @@ namespace Plugin.UI
             {
                 // Stopped first so the timeout fires only once.
                 state.AutoCloseTimer.Stop();
-                // Closes whichever dialog is on top for this id. If a later dialog with the same
-                // id was pushed, that one closes, not this state's.
-                CloseDialog(dialogId);
+                // Closes this state's own dialog, even when a later dialog with the same id was
+                // pushed on top of it.
+                if (state.IsClosing)
+                    return;
+                state.IsClosing = true;
+                RemoveDialog(state);
             };
 
             state.AutoCloseTimer.Start();
@@ -426,8 +431,10 @@ namespace Plugin.UI
             // 存储宿主窗口的原始内容
             var originalContent = hostWindow.Content as UIElement;
 
-            // The overlay is appended last so it draws above the panel's earlier children.
-            if (hostWindow.Content is Panel panel)
+            // The overlay is appended last so it draws above the panel's earlier children. Only a
+            // Grid lays it over them; other panels would stack or dock it beside them, so they are
+            // wrapped like any other content.
+            if (hostWindow.Content is Grid panel)
             {
                 // 如果宿主已经是面板，直接添加
                 panel.Children.Add(overlayGrid);

@@ -21,7 +21,8 @@ namespace bgm.Common
             public IntPtr BaseAddress;
             public IntPtr AllocationBase;
             public UInt32 AllocationProtect;
-            public UInt32 RegionSize;
+            // SIZE_T: pointer-sized, so a 64-bit build reads the native layout.
+            public IntPtr RegionSize;
             public UInt32 State;
             public uint Protect;
             public UInt32 Type;
@@ -58,7 +59,7 @@ namespace bgm.Common
                 if((memInfo.State & 0x1000)!=0 && (memInfo.Protect & 0x100) ==0)
                     MemoryRegion.Add(memInfo);
 
-                address = new IntPtr(memInfo.BaseAddress.ToInt32() + (int)memInfo.RegionSize);
+                address = memInfo.BaseAddress + memInfo.RegionSize;
             }
         }
 
@@ -102,7 +103,7 @@ namespace bgm.Common
         /// </summary>
         public int GetInt(IntPtr address)
         {
-            var process = Process.GetProcessById((int)ProcessID);
+            using var process = Process.GetProcessById((int)ProcessID);
             if(process.Id==0) return 0;
 
             byte[] buffer = new byte[2];
@@ -123,7 +124,7 @@ namespace bgm.Common
         /// </summary>
         public int GetLong(IntPtr address)
         {
-            var process = Process.GetProcessById((int)ProcessID);
+            using var process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return 0;
 
             byte[] buffer = new byte[4];
@@ -140,7 +141,7 @@ namespace bgm.Common
 
         public double GetDouble(IntPtr address)
         {
-            var process = Process.GetProcessById((int)ProcessID);
+            using var process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return 0;
 
             byte[] buffer = new byte[8];
@@ -161,14 +162,12 @@ namespace bgm.Common
         /// </summary>
         public bool GetBytes(IntPtr address, ref byte[] data)
         {
-            var process = Process.GetProcessById((int)ProcessID);
+            using var process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return false;
 
             int TotalMemRead = 0;
             if (ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out TotalMemRead))
             {
-                var _data = BitConverter.ToDouble(data, 0);
-
                 return true;
             }
 

@@ -126,7 +126,9 @@ namespace Calabash.App.Common
         private void OnApplicationStopped()
         {
             stoped = true;
-            clients.ToList().ForEach(p => p.Value.ForEach(t => t.Close().Wait()));
+            // Each list is copied under its lock, because a client whose close completes removes
+            // itself from it.
+            clients.Values.SelectMany(list => { lock (list) return list.ToList(); }).ToList().ForEach(t => t.Close().Wait());
         }
 
         private readonly Dictionary<string, IWebSocketMessageHandler> handlers = new Dictionary<string, IWebSocketMessageHandler>();
@@ -147,7 +149,7 @@ namespace Calabash.App.Common
                 {
                     handlers.Remove(p);
                     if (clients.TryRemove(p, out var list))
-                        list.ForEach(b => b.Close());
+                        lock (list) list.ForEach(b => b.Close());
                 });
 
                 new_keyys.ForEach(p =>
@@ -186,7 +188,9 @@ namespace Calabash.App.Common
             var socket = await context.WebSockets.AcceptWebSocketAsync();
             var clientGuid = Guid.NewGuid().ToString();
             var client = new WebSocketClient(clientGuid, socket, ct);
-            clients.GetOrAdd(key, new List<IWebSocketClient>()).Add(client);
+            var list = clients.GetOrAdd(key, new List<IWebSocketClient>());
+            // Clients of one key connect on their own request threads, so the list is locked.
+            lock (list) list.Add(client);
             handler.OnClientConnect(client);
 
 
@@ -245,6 +249,8 @@ namespace Calabash.App.Common
                 break;
             }
 
+            // A closed client leaves the list, so shutdown closes only the open ones.
+            lock (list) list.Remove(client);
             handler.OnClientClosed(client);
             client.FireClosedEvent();
             socket.Dispose();

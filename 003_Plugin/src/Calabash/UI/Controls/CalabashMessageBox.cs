@@ -315,13 +315,16 @@ namespace Calabash.UI.Controls
         }
 
         /// <summary>
-        /// Call this after closing to detach the timer and button handlers, so they no longer hold
-        /// references to the window.
+        /// Call this after closing to stop and detach the timer and the button handlers, so they
+        /// no longer hold references to the window.
         /// </summary>
         public void Dispose()
         {
             if (timer != null)
+            {
+                timer.Stop();
                 timer.Tick -= OnTick;
+            }
             RemoveButtonEvent();
         }
 

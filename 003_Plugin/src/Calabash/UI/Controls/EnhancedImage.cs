@@ -703,14 +703,15 @@ namespace Calabash.UI.Controls
         #endregion
 
         /// <summary>
-        /// Cancels the current load without disposing its token source. The cancelled
-        /// LoadImageAsync's finally block then finds _loadingCts is no longer its own and leaves
-        /// IsLoading unchanged.
+        /// Cancels the current load without disposing its token source, and clears IsLoading. The
+        /// cancelled LoadImageAsync's finally block then finds _loadingCts is no longer its own and
+        /// leaves IsLoading to the newer load, if any.
         /// </summary>
         public void CancelLoading()
         {
             lock (_loadingLock)
             {
+                if (_loadingCts != null) SetIsLoadingSafely(false);
                 _loadingCts?.Cancel();
                 _loadingCts = null;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
@@ -40,9 +41,26 @@ namespace Calabash.UI.Controls
             set { SetValue(AttachItemsProperty, value); }
         }
 
+        /// <summary>
+        /// Each control gets its own list; the metadata default would be one list shared by all.
+        /// </summary>
+        public UniformListView()
+        {
+            SetValue(AttachItemsProperty, new List<UIElement>());
+        }
+
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
+            Presenter();
+        }
+
+        /// <summary>
+        /// Items added to or removed from an observable ItemsSource rebuild the grid too.
+        /// </summary>
+        protected override void OnItemsChanged(NotifyCollectionChangedEventArgs e)
+        {
+            base.OnItemsChanged(e);
             Presenter();
         }
         /// <summary>

@@ -87,7 +87,10 @@ namespace Calabash.UI.Controls
             // When data is already present, the page shows at once. Otherwise it waits in
             // child_content for the first PageDataContent value.
             if (xamlPage.GetValue(XamlPageControl.PageDataContentProperty) != null)
+            {
+                content.DataContext = xamlPage.PageDataContent;
                 xamlPage.Child = content;
+            }
             else
                 xamlPage.child_content = content;
         }

@@ -45,15 +45,16 @@ namespace Plugin.Services.Hotkeys
         }
 
         /// <summary>
-        /// Every settings change drops all registrations and registers them again, on the UI
-        /// dispatcher when one exists.
+        /// Every settings change drops all registrations and, while enabled, registers them again,
+        /// on the UI dispatcher when one exists.
         /// </summary>
         private void HotKeySettingProvider_SettingChanged(object sender, EventArgs e)
         {
             Action reRegistAll = () => 
             {
                 RemoveAll();
-                RegistAll();
+                if (isEnable)
+                    RegistAll();
             };
 
             var dispatcher = System.Windows.Application.Current?.Dispatcher;
@@ -78,8 +79,8 @@ namespace Plugin.Services.Hotkeys
                 RemoveAll();
                 if (value)
                     RegistAll();
-                // The flag is stored after registering and is not checked by RegistAll, so a
-                // settings change registers hotkeys even while disabled.
+                // The flag is stored after registering; a settings change registers hotkeys again
+                // only while it is true.
                 isEnable = value;
             }
             get

@@ -140,10 +140,9 @@ namespace Plugin.UI.Behaviors
                 {
                     b.SetValue(HoverIconProperty, e.NewValue);
                 }
-                // Writes the new value back as a local value. When Icon came from a style or
-                // binding, this replaces that source with a fixed value, and later changes from it
-                // no longer arrive.
-                d.SetValue(e.Property, e.NewValue);
+                // Writes the new value back as the current value, which keeps a style or binding
+                // that supplied Icon in place, so its later changes still arrive.
+                d.SetCurrentValue(e.Property, e.NewValue);
             }
         }
 

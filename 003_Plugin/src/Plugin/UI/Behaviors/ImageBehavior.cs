@@ -732,13 +732,14 @@ namespace Plugin.UI.Behaviors
         }
 
         /// <summary>
-        /// This only signals cancellation. The CancellationTokenSource is disposed by the finally
-        /// block of the load that created it.
+        /// Signals cancellation and clears IsLoading. The cancelled load no longer owns
+        /// _loadingCts, so its finally block leaves both the flag and the token source alone.
         /// </summary>
         public void CancelLoading()
         {
             lock (_loadingLock)
             {
+                if (_loadingCts != null) SetIsLoadingSafely(false);
                 _loadingCts?.Cancel();
                 _loadingCts = null;
             }
@@ -775,6 +776,9 @@ namespace Plugin.UI.Behaviors
                 {
                     _loadingCts?.Cancel();
                     _loadingCts?.Dispose();
+                    // A load still in flight then no longer owns it, and its finally leaves the
+                    // detached AssociatedObject alone.
+                    _loadingCts = null;
                 }
 
                 _httpClient?.Dispose();

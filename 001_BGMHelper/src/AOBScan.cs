@@ -31,7 +31,8 @@ namespace BGMHelper
             public IntPtr BaseAddress;
             public IntPtr AllocationBase;
             public uint AllocationProtect;
-            public uint RegionSize;
+            // SIZE_T: pointer-sized, so a 64-bit build reads the native layout.
+            public IntPtr RegionSize;
             public uint State;
             public uint Protect;
             public uint Type;
@@ -69,7 +70,7 @@ namespace BGMHelper
                 {
                     MemoryRegion.Add(mem_basic_info);
                 }
-                proc_min_address_l = new IntPtr(mem_basic_info.BaseAddress.ToInt32() + (int)mem_basic_info.RegionSize);
+                proc_min_address_l = mem_basic_info.BaseAddress + mem_basic_info.RegionSize;
             }
         }
 
@@ -104,7 +105,7 @@ namespace BGMHelper
         {
             // GetProcessById throws when no process has that id, so callers must handle the
             // exception.
-            var process = Process.GetProcessById((Int32)ProcessID);
+            using var process = Process.GetProcessById((Int32)ProcessID);
             if (process.Id == 0)
             {
                 return 0;
@@ -123,7 +124,7 @@ namespace BGMHelper
 
         public Int32 GetLong(IntPtr address)
         {
-            var process = Process.GetProcessById((Int32)ProcessID);
+            using var process = Process.GetProcessById((Int32)ProcessID);
             if (process.Id == 0)
             {
                 return 0;
@@ -143,7 +144,7 @@ namespace BGMHelper
 
         public Double GetDouble(IntPtr address)
         {
-            var process = Process.GetProcessById((Int32)ProcessID);
+            using var process = Process.GetProcessById((Int32)ProcessID);
             if (process.Id == 0)
             {
                 return 0;
@@ -165,7 +166,8 @@ namespace BGMHelper
         /// </summary>
         public Double GetDouble(string module, int offset)
         {
-            foreach (ProcessModule item in Process.GetProcessById((Int32)ProcessID).Modules)
+            using var process = Process.GetProcessById((Int32)ProcessID);
+            foreach (ProcessModule item in process.Modules)
             {
                 if (String.Equals(item.ModuleName, module, StringComparison.OrdinalIgnoreCase))
                 {
@@ -176,12 +178,11 @@ namespace BGMHelper
         }
 
         /// <summary>
-        /// Fills data in place, and its length sets how many bytes are read. The success path
-        /// converts the first 8 bytes, so data needs at least 8.
+        /// Fills data in place, and its length sets how many bytes are read.
         /// </summary>
         public bool GetBytes(IntPtr address, ref Byte[] data)
         {
-            var process = Process.GetProcessById((Int32)ProcessID);
+            using var process = Process.GetProcessById((Int32)ProcessID);
             if (process.Id == 0)
             {
                 return false;
@@ -190,7 +191,6 @@ namespace BGMHelper
             int k = 0;
             if (ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out k))
             {
-                var pos = BitConverter.ToDouble(data, 0);
                 return true;
             }
             return false;

@@ -223,9 +223,9 @@ namespace BGMHelper
                 // Caching is disabled so every poll reaches the server.
                 webRequest.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                 webRequest.ServicePoint.Expect100Continue = false;
-                HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
+                using HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
 
-                StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);//防止中文乱码
+                using StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);//防止中文乱码
                 string resultr = sr.ReadToEnd();
                 response.Close();
                 sr.Close();

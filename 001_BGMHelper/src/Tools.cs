@@ -15,6 +15,8 @@ namespace BGMHelper
     {
         private static Tools _tools = null;
         private SQLiteConnection cloudMusicConn = null;
+        // The background cleanup and GetLatestCloudSong share the connection, one at a time.
+        private readonly object cloudMusicLock = new object();
         /// <summary>
         /// The date is fixed when the object is created, so a long run keeps writing to the first
         /// day's file.
@@ -75,6 +77,9 @@ namespace BGMHelper
             {
                 string debugString = $"Tools Open DataBase Exception:{e.Message}";
                 Debug(debugString);
+                // Left null, so the next GetLatestCloudSong tries to open it again.
+                cloudMusicConn?.Dispose();
+                cloudMusicConn = null;
             }
 
             string needLog = cloudMusicConn == null ? "is" : "is not";
@@ -97,6 +102,7 @@ namespace BGMHelper
                             // Removes every history row except the song last returned by
                             // GetLatestCloudSong, so the player's history shrinks to the current
                             // track. Nothing is deleted until a song id has been read.
+                            lock (cloudMusicLock)
                             using (SQLiteCommand cmd = new SQLiteCommand("delete from historyTracks where id <> @id", cloudMusicConn))
                             {
                                 cmd.Parameters.AddWithValue("@id", cloudMusicSongId);
@@ -133,6 +139,7 @@ namespace BGMHelper
 
             try
             {
+                lock (cloudMusicLock)
                 using (SQLiteCommand cmd = new SQLiteCommand("select * from historyTracks order by playtime desc limit 1", cloudMusicConn))
                 {
                     using (SQLiteDataReader reader = cmd.ExecuteReader())
@@ -166,20 +173,24 @@ namespace BGMHelper
             if (Environment.Is64BitOperatingSystem)
             {
                 IntPtr handle;
+                Process process = null;
                 try
                 {
-                    handle = Process.GetProcessById(processId).Handle;
+                    process = Process.GetProcessById(processId);
+                    handle = process.Handle;
                 }
                 catch
                 {
                     // An unknown id or an inaccessible process is reported as not 32-bit.
+                    process?.Dispose();
                     return false;
                 }
 
                 bool wow64;
                 // On a 64-bit OS, WOW64 means a 32-bit process. Any process on a 32-bit OS is
                 // 32-bit, hence true below.
-                IsWow64Process(handle, out wow64);
+                using (process)
+                    IsWow64Process(handle, out wow64);
                 return wow64;
             }
             return true;

@@ -2,6 +2,7 @@ using System;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
@@ -113,6 +114,16 @@ namespace BGMHelper.Tests
             }
 
             public long Find(string data, string pattern) => Scan(Encoding.ASCII.GetBytes(data), Encoding.ASCII.GetBytes(pattern)).ToInt64();
+
+            public static (int size, long regionSize) Layout() =>
+                (Marshal.SizeOf<MEMORY_BASIC_INFORMATION>(), Marshal.OffsetOf<MEMORY_BASIC_INFORMATION>("RegionSize").ToInt64());
+        }
+
+        [Fact]
+        public void RegionRecordHasTheNativeLayoutOfItsBitness()
+        {
+            // MEMORY_BASIC_INFORMATION: 48 bytes with RegionSize at 24 in a 64-bit build, 28 and 12 in a 32-bit one.
+            Assert.Equal(IntPtr.Size == 8 ? (48, 24L) : (28, 12L), Scanner.Layout());
         }
 
         [Fact]

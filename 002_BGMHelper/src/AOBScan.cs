@@ -19,7 +19,8 @@ namespace BGMHelper
             public IntPtr BaseAddress;
             public IntPtr AllocationBase;
             public uint AllocationProtect;
-            public uint RegionSize;
+            // SIZE_T: pointer-sized, so a 64-bit build reads the native layout.
+            public IntPtr RegionSize;
             public uint State;
             public uint Protect;
             public uint Type;
@@ -61,9 +62,9 @@ namespace BGMHelper
                 if ((MemInfo.State & 0x00001000) != 0 && (MemInfo.Protect & 0x100) == 0)
                     MemoryRegion.Add(MemInfo);
 
-                // Advances to the next region; the address goes through ToInt32, so it only walks
-                // a 32-bit address space.
-                Base = new IntPtr(MemInfo.BaseAddress.ToInt32() + (int)MemInfo.RegionSize);
+                // Advances to the next region, in pointer-sized arithmetic, so a 64-bit address
+                // space is walked too.
+                Base = MemInfo.BaseAddress + MemInfo.RegionSize;
             }
         }
 
@@ -102,7 +103,7 @@ namespace BGMHelper
 
         public int GetInt(IntPtr address)
         {
-            Process process = Process.GetProcessById((int)ProcessID);
+            using Process process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return 0;
             byte[] value = new byte[2];
             int retInt = 0;
@@ -119,7 +120,7 @@ namespace BGMHelper
         }
         public int GetLong(IntPtr address)
         {
-            Process process = Process.GetProcessById((int)ProcessID);
+            using Process process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return 0;
             byte[] value = new byte[4];
             int retInt = 0;
@@ -137,7 +138,7 @@ namespace BGMHelper
 
         public double GetDouble(IntPtr address)
         {
-            Process process = Process.GetProcessById((int)ProcessID);
+            using Process process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return 0;
             byte[] value = new byte[8];
             double retDec = 0.00;
@@ -157,14 +158,13 @@ namespace BGMHelper
         /// </summary>
         public bool GetBytes(IntPtr address, ref byte[] data)
         {
-            Process process = Process.GetProcessById((int)ProcessID);
+            using Process process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return false;
             int bytesRead = 0;
             bool readValue = ReadProcessMemory(process.Handle, address, data,
                 (uint)data.Length, out bytesRead);
             if (readValue)
             {
-                double retDec = BitConverter.ToDouble(data, 0);
                 return true;
             }
             return false;

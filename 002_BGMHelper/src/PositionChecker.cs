@@ -175,9 +175,9 @@ namespace BGMHelper
                     var display_name = infos[0];
                     // A non-numeric pid parses as 0.
                     int.TryParse(infos[1], out int process_id);
-                    // The pid is taken only when the name changes; a new pid under the same name
-                    // is ignored.
-                    if (platformName != display_name)
+                    // A new name or a new pid under the same name (the player restarted) is
+                    // taken.
+                    if (platformName != display_name || processId != process_id)
                     {
                         platformName = display_name;
                         processId = process_id;

@@ -242,8 +242,8 @@ namespace bgm.Common
                 // 100-continue reply.
                 httpWebRequest.ServicePoint.Expect100Continue = false;
 
-                HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
-                StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
+                using HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
+                using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
                 String json = streamReader.ReadToEnd();
                 httpWebResponse.Close();
                 streamReader.Close();

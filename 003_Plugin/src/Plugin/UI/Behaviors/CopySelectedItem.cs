@@ -53,9 +53,14 @@ namespace Plugin.UI.Behaviors
             }
         }
 
+        protected override void OnDetaching()
+        {
+            Dispose();
+            base.OnDetaching();
+        }
+
         /// <summary>
-        /// The handler is removed only when Dispose is called; detaching the behavior alone leaves
-        /// the handler on the selector.
+        /// Removes the handler; detaching the behavior calls it too.
         /// </summary>
         public void Dispose()
         {

@@ -27,6 +27,12 @@ namespace Plugin.UI.Behaviors
                 collectionView.CollectionChanged -= Views_CollectionChanged;
         }
 
+        protected override void OnDetaching()
+        {
+            Dispose();
+            base.OnDetaching();
+        }
+
         protected override void OnAttached()
         {
             base.OnAttached();

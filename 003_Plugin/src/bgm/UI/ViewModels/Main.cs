@@ -52,6 +52,9 @@ namespace bgm.UI.ViewModels
         [DllImport("kernel32.dll", EntryPoint = "CreateProcess", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool CreateProcess(string lpApplicationName, string lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
 
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle")]
+        private static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("user32", EntryPoint = "GetWindowThreadProcessId")]
         private static extern int GetWindowThreadProcessId(IntPtr hwnd, out int pid);
 
@@ -404,7 +407,7 @@ namespace bgm.UI.ViewModels
                             PROCESS_INFORMATION pInfo = new PROCESS_INFORMATION();
                             // No handles are inherited. The working directory is set to the
                             // install directory so the launcher resolves its files from there. The
-                            // returned handles in pInfo are not used afterwards.
+                            // returned handles in pInfo are not used, so they are closed.
                             if (!CreateProcess(null, command, IntPtr.Zero, IntPtr.Zero, false, CREATE_NEW_PROCESS_GROUP | DETACHED_PROCESS, IntPtr.Zero, location, ref sInfo, out pInfo))
                             {
                                 try
@@ -421,6 +424,11 @@ namespace bgm.UI.ViewModels
                                     string strErr = "CreateProcess GetLastWin32Error Exception:" + ex2.Message;
                                     logger.Error(strErr);
                                 }
+                            }
+                            else
+                            {
+                                CloseHandle(pInfo.hProcess);
+                                CloseHandle(pInfo.hThread);
                             }
                         }
                     }

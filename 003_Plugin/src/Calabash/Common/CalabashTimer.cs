@@ -30,13 +30,18 @@ namespace Calabash.Common
             cancellationTokenSource.Cancel();
             try
             {
+                // A cancel before the work starts is expected; a Tick handler's exception is
+                // thrown to the caller.
                 work.Wait();
             }
-            catch (Exception)
+            catch (AggregateException) when (work.IsCanceled)
             {
             }
-            cancellationTokenSource.Dispose();
-            work = null;
+            finally
+            {
+                cancellationTokenSource.Dispose();
+                work = null;
+            }
         }
 
         private void WorkHandler()

@@ -63,7 +63,7 @@ namespace Plugin.Services
 
         public virtual void Save()
         {
-            // The returned task is not awaited; a save error surfaces in no caller.
+            // The returned task is not awaited; a save error is logged by Save2File.
             this.Save2File();
         }
 
@@ -95,7 +95,14 @@ namespace Plugin.Services
             // again once it finishes.
             if (CheckSaveCount())
                 return;
-            await serializableService.Save<T>(setting, filePath,jsonSerializerSettings);
+            try
+            {
+                await serializableService.Save<T>(setting, filePath,jsonSerializerSettings);
+            }
+            catch (Exception e)
+            {
+                logger.Error("Save Setting Error." + e.Message);
+            }
             // When requests came in during the write, the current setting is written once more, so
             // the last change always reaches the file.
             if (ResetSaveCount())

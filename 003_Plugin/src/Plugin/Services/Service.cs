@@ -638,9 +638,7 @@ namespace Plugin.Services
             {
                 return t;
             }
-            // The query string carries "&?role", so the role parameter name that reaches the
-            // server starts with "?".
-            var api_path = $"http://127.0.0.1:{server_port}/api/bridge?id={plugin_id}&?role=plugin_source";
+            var api_path = $"http://127.0.0.1:{server_port}/api/bridge?id={plugin_id}&role=plugin_source";
             try
             {
                 var http_client = http_client_factory.CreateClient();

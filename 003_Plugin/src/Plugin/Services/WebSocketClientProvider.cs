@@ -67,10 +67,10 @@ namespace Plugin.Services
             var ws_url = $"ws://127.0.0.1:{server_port}/{ServerName}";
             try
             {
-                // Blocks for up to 2 seconds; a timeout is treated as a failure and reported
+                // Cancelled after 2 seconds; a timeout is treated as a failure and reported
                 // through OnConnectError.
-                if (!ws_client.ConnectAsync(new Uri(ws_url), CancellationToken.None).Wait(TimeSpan.FromSeconds(2)))
-                    throw new Exception("connect error");
+                using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                    await ws_client.ConnectAsync(new Uri(ws_url), cts.Token);
                 ws_open_event.Set();
                 connect_error = false;
                 await SendWhenConnect();
@@ -122,7 +122,8 @@ namespace Plugin.Services
                         }
                         else
                         {
-                            if (result.Count > 0)
+                            // A last fragment may be empty and still end a message.
+                            if (result.Count > 0 || ms.Length > 0)
                             {
                                 byte[] bytes = null;
                                 if (ms.Length == 0)
@@ -223,8 +224,8 @@ namespace Plugin.Services
         }
 
         /// <summary>
-        /// The client is disposed only when it was open. Setting ws_open_event lets a Receive that
-        /// is still waiting run, see a non-open state, and exit.
+        /// The client is closed when it was open and disposed in every case. Setting ws_open_event
+        /// lets a Receive that is still waiting run, see a non-open state, and exit.
         /// </summary>
         public async Task StopAsync(CancellationToken cancellationToken)
         {
@@ -235,8 +236,8 @@ namespace Plugin.Services
             if (ws_client.State == WebSocketState.Open)
             {
                 await ws_client.CloseAsync(WebSocketCloseStatus.Empty, null, cancellationToken);
-                ws_client.Dispose();
             }
+            ws_client.Dispose();
             ws_open_event.Set();
             if (receive_task != null)
             {

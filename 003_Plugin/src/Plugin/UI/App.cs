@@ -327,8 +327,10 @@ namespace Plugin.UI
       // clamped to the one holding that corner.
       var src = mainWindow.PointToScreen(new Point(0, 0));
       var workingArea = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)src.X, (int)src.Y)).WorkingArea;
-      var w = workingArea.Width;
-      var h = workingArea.Height;
+      // The working area is in pixels and the window in device-independent units.
+      var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(mainWindow);
+      var w = workingArea.Width / dpi.DpiScaleX;
+      var h = workingArea.Height / dpi.DpiScaleY;
       if (mainWindow.Width > w)
       {
         mainWindow.Width = (double)w;

@@ -157,7 +157,7 @@ namespace Plugin.UI
             var buttonsPanel = new StackPanel()
             {
                 Orientation = Orientation.Horizontal,
-                HorizontalAlignment = HorizontalAlignment.Right,
+                HorizontalAlignment = options.ButtonAlignment,
                 Margin = new Thickness(10)
             };
 
@@ -169,10 +169,12 @@ namespace Plugin.UI
                 var okButton = new Button
                 {
                     Content = options.ConfirmButtonText ?? "确定",
-                    Width = 80,
+                    Width = options.ButtonWidth,
                     Margin = new Thickness(5),
                     IsDefault = true
                 };
+                // A null ButtonStyle leaves the implicit button style in place.
+                if (options.ButtonStyle != null) okButton.Style = options.ButtonStyle;
 
                 okButton.Click += (s, e) =>
                 {
@@ -195,10 +197,11 @@ namespace Plugin.UI
                 var cancelButton = new Button
                 {
                     Content = options.CancelButtonText ?? "取消",
-                    Width = 80,
+                    Width = options.ButtonWidth,
                     Margin = new Thickness(5),
                     IsCancel = true
                 };
+                if (options.ButtonStyle != null) cancelButton.Style = options.ButtonStyle;
 
                 cancelButton.Click += (s, e) =>
                 {
@@ -206,7 +209,7 @@ namespace Plugin.UI
                     callback?.Invoke(false);
                 };
 
-                buttonsPanel.Children.Add(cancelButton);
+                buttonsPanel.Children.Insert(options.ReverseButtonOrder ? 0 : buttonsPanel.Children.Count, cancelButton);
             }
 
 

@@ -118,7 +118,7 @@ namespace bgm.Service
                 }
 
                 // The whole 1 KB view is read. Trailing NUL padding is removed before the text is
-                // split on '='.
+                // split on the first '='.
                 byte[] buffer = new byte[1024];
                 using (MemoryMappedViewAccessor accessor = positionMemory.CreateViewAccessor(0, 1024))
                 {
@@ -129,7 +129,7 @@ namespace bgm.Service
                         return 0;
                     }
 
-                    string [] infoArray = positionInfo.Replace("\0", "").Trim().Split(new char[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                    string [] infoArray = positionInfo.Replace("\0", "").Trim().Split(new char[] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
                     if (infoArray == null || infoArray.Length < 2)
                     {
                         return 0;

@@ -17,6 +17,8 @@ namespace bgm.Service
         private readonly ILogger logger;
         private SQLiteConnection cloudMusicConn;
         private string cloudMusicSongId;
+        // The cleanup task and GetLatestCloudSong share the connection, one at a time.
+        private readonly object cloudMusicLock = new object();
 
         public SongProvider(ILoggerProvider loggerProvider, Calabash.Common.IMessageBus messageBus)
         {
@@ -48,18 +50,20 @@ namespace bgm.Service
         /// <summary>
         /// Every 30 minutes, after a 10 s start delay, deletes every history row except the last
         /// track read by GetLatestCloudSong. Nothing is deleted until a track id has been recorded.
+        /// The loop ends once Dispose has cleared the connection.
         /// </summary>
         private void ClearCloudMusicHistory()
         {
             Task.Factory.StartNew(() =>
             {
                 System.Threading.Thread.Sleep(TimeSpan.FromSeconds(10));
-                while (true)
+                while (cloudMusicConn != null)
                 {
                     if (!string.IsNullOrEmpty(cloudMusicSongId))
                     {
                         try
                         {
+                            lock (cloudMusicLock)
                             using (SQLiteCommand sQLiteCommand = new SQLiteCommand("delete from historyTracks where id <> @id", cloudMusicConn))
                             {
                                 sQLiteCommand.Parameters.AddWithValue("@id", cloudMusicSongId);
@@ -91,6 +95,7 @@ namespace bgm.Service
             }
             try
             {
+                lock (cloudMusicLock)
                 using (SQLiteCommand sQLiteCommand = new SQLiteCommand("select * from historyTracks order by playtime desc limit 1", cloudMusicConn))
                 using (SQLiteDataReader reader = sQLiteCommand.ExecuteReader())
                 {
@@ -127,10 +132,12 @@ namespace bgm.Service
         {
             try
             {
+                lock (cloudMusicLock)
                 if (cloudMusicConn != null)
                 {
                     cloudMusicConn.Close();
                     cloudMusicConn.Dispose();
+                    cloudMusicConn = null;
                 }
             }
             catch (Exception ex)

@@ -179,8 +179,10 @@ namespace Calabash.App.Common
 
             var key = string.Empty;
             IWebSocketMessageHandler handler;
-            if (handlers.TryGetValue(path_key, out handler)) key = path_key;
-            else if (handlers.TryGetValue(path_key2, out handler)) key = path_key2;
+            // A settings change rewrites the handlers under this lock.
+            lock (handlers)
+                if (handlers.TryGetValue(path_key, out handler)) key = path_key;
+                else if (handlers.TryGetValue(path_key2, out handler)) key = path_key2;
 
             if (handler == null) return;
 

@@ -455,10 +455,13 @@ namespace Calabash.UI.Controls
                 }
 
                 // Only headers are needed from the HEAD request. Any status other than 304, and
-                // any exception, lead to (false, null).
+                // any exception, lead to (false, null). A success to a conditional request means
+                // the image changed, so the cached file is removed and not used as a fallback.
                 using var response = await _httpClient.SendAsync(headRequest,
                     HttpCompletionOption.ResponseHeadersRead,
                     cancellationToken);
+                if (response.IsSuccessStatusCode && (headRequest.Headers.IfNoneMatch.Count > 0 || headRequest.Headers.IfModifiedSince != null))
+                    File.Delete(cacheFile);
 
                 // 服务器返回304表示缓存仍然有效
                 if (response.StatusCode == HttpStatusCode.NotModified)

@@ -703,7 +703,7 @@ namespace Plugin.UI.Behaviors
         }
 
         /// <summary>
-        /// Draws a 100×100 pink box with a red "X" at 60 DIP, using pixelsPerDip 96.
+        /// Draws a 100×100 pink box with a red "X" at 60 DIP, at the image's own pixelsPerDip.
         /// </summary>
         private ImageSource CreateDefaultErrorImage()
         {
@@ -722,7 +722,7 @@ namespace Plugin.UI.Behaviors
                         new Typeface("Arial"),
                         60,
                         Brushes.Red,
-                        96),
+                        VisualTreeHelper.GetDpi(AssociatedObject).PixelsPerDip),
                     new Point(20, 10));
             }
 

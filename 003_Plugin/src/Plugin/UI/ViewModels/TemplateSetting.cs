@@ -320,11 +320,10 @@ namespace Plugin.UI.ViewModels
             if (templateService.IsReady)
             {
                 var templateConfiguation = this.GetTemplateConfiguation(out var currentTemplate);
-                if (templateConfiguation == null)
+                if (templateConfiguation != null)
                 {
-                    return;
+                    this.obsSourceService.SetSize(templateConfiguation.SourceId, this.customSize.Width, this.customSize.Height);
                 }
-                this.obsSourceService.SetSize(templateConfiguation.SourceId, this.customSize.Width, this.customSize.Height);
             }
             this.ApplySetting(null);
         }

@@ -379,11 +379,11 @@ namespace bgm.UI.ViewModels
                 // Gives the killed processes time to exit before the relaunch.
                 System.Threading.Thread.Sleep(500);
 
-                var key1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-                var key2 = key1.OpenSubKey("ByteDance", true);
+                using var key1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE");
+                using var key2 = key1.OpenSubKey("ByteDance");
                 if (key2 != null)
                 {
-                    var key3 = key2.OpenSubKey("Soda Music", true);
+                    using var key3 = key2.OpenSubKey("Soda Music");
                     if (key3 != null)
                     {
                         var location = key3.GetValue("InstallDir") as string;

@@ -485,9 +485,12 @@ namespace Plugin.UI.Behaviors
                 }
 
                 // ResponseHeadersRead is used because only the status code is needed from a HEAD
-                // request.
+                // request. A success to a conditional request means the image changed, so the
+                // cached file is removed and not used as a fallback.
                 using (var response = await _httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                 {
+                    if (response.IsSuccessStatusCode && (request.Headers.IfNoneMatch.Count > 0 || request.Headers.IfModifiedSince != null))
+                        File.Delete(cacheFile);
                     if (response.StatusCode == HttpStatusCode.NotModified)
                     {
                         // 资源未变化，返回缓存

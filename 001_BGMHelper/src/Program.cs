@@ -1,99 +1,49 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
-using System.Threading;
-using System.Threading.Tasks;
+using System.IO.MemoryMappedFiles;
+using System.Linq;
 
 namespace BGMHelper
 {
-    public partial class MusicProvider
+    internal class Program
     {
-        /// <summary>
-        /// Blocks the calling thread forever and polls every 500 ms. A parent id of 0 skips the
-        /// parent watchdog.
-        /// </summary>
-        public void Start(int parent_process_id)
+        private static void Main(string[] args)
         {
-            tools.Debug("MusicProvider Start");
-            parentProcessId = parent_process_id;
-            CheckParent();
-
-            while (true)
+            int parentProcessId = 0;
+            AppCommandLineArgs argMap = new AppCommandLineArgs();
+            if (argMap.TryGetValue("--parent-process-id", out var parentPid))
             {
-                try
-                {
-                    // Order matters: UpdateMusicInfo acts on the fields that GetProcessInfo has
-                    // just set.
-                    GetProcessInfo();//获取用户影响的数据
-                    UpdateMusicInfo();//把数据转换成歌曲数据
-                }
-                catch (Exception e)
-                {
-                    tools.Debug("MusicProvider Loop Exception:" + e.Message);
-                }
-
-                Thread.Sleep(500);//500ms获取一次，降低cpu占用
+                // A value that does not parse leaves 0, which turns off the parent watch.
+                int.TryParse(parentPid, out parentProcessId);
             }
+            // An 8-byte pointer means a 64-bit process.
+            string arch = IntPtr.Size == 8 ? "x64" : "x86";
+            Tools.Instance().Debug($"BGMHelper_{arch} Start With Parent ProcessId:{parentProcessId}");
+            new MusicProvider().Start(parentProcessId);
         }
+    }
 
-        /// <summary>
-        /// 检查父进程
-        /// </summary>
-        private void CheckParent()
+    /// <summary>
+    /// 应用启动时，命令行参数解析后存储的Map数据结构
+    /// 格式：--key=value
+    /// </summary>
+    public class AppCommandLineArgs : Dictionary<string, string>
+    {
+        public AppCommandLineArgs()
         {
-            if (parentProcessId == 0)
+            // Only arguments that split into exactly two non-empty parts around '=' are kept, so
+            // "--a=b=c" is dropped. A repeated key keeps its last value.
+            Environment.GetCommandLineArgs()
+            .Select(p => p.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries))
+            .Where(p => p.Length == 2)
+            .ToList()
+            .ForEach(p =>
             {
-                return;
-            }
-
-            // The watchdog runs on a separate task and checks every 3 seconds. Kill ends this
-            // process at once, so Start never returns normally.
-            Task.Factory.StartNew(() =>
-            {
-                while (true)
-                {
-                    try
-                    {
-                        bool isexist = false;
-
-                        Process[] ProcessList = Process.GetProcesses();
-                        foreach (Process process in ProcessList)
-                        {
-                            if (process.Id == parentProcessId)
-                            {
-                                isexist = true;
-                                break;
-                            }
-                        }
-
-                        //父进程不存在
-                        if (!isexist)
-                        {
-                            tools.Debug("bgm-helper.exe未检测到父进程，自动关闭");
-                            if (processMemory != null)
-                            {
-                                processMemory.Dispose();
-                                processMemory = null;
-                            }
-                            if (musicMemory != null)
-                            {
-                                musicMemory.Dispose();
-                                musicMemory = null;
-                            }
-                            if (tools != null)
-                            {
-                                tools.Dispose();
-                                tools = null;
-                            }
-
-                            Process.GetCurrentProcess().Kill();
-                        }
-                    }
-                    catch { }
-                    Thread.Sleep(3000);
-                }
+                var k = p[0];
+                var v = p[1];
+                if(!TryAdd(k, v)) { this[k] = v; }
             });
-
         }
-
     }
 }

@@ -53,24 +53,24 @@ namespace BGMHelper
 
         protected void MemInfo(Process process)
         {
-            IntPtr proc_min_address_l = new IntPtr(0);
+            IntPtr address = IntPtr.Zero;
             // Walks the address space from 0, one region at a time, until VirtualQueryEx returns
             // 0.
             for (; ; )
             {
                 MEMORY_BASIC_INFORMATION mem_basic_info = new MEMORY_BASIC_INFORMATION();
-                int tem = VirtualQueryEx(process.Handle
-                    , proc_min_address_l
+                int result = VirtualQueryEx(process.Handle
+                    , address
                     , out mem_basic_info
                     , Marshal.SizeOf(mem_basic_info));
-                if (tem == 0)
+                if (result == 0)
                     break;
                 else if ((mem_basic_info.State & 0x1000) != 0
                     && (mem_basic_info.Protect & 0x100) == 0) //判断系统函数
                 {
                     MemoryRegion.Add(mem_basic_info);
                 }
-                proc_min_address_l = mem_basic_info.BaseAddress + mem_basic_info.RegionSize;
+                address = mem_basic_info.BaseAddress + mem_basic_info.RegionSize;
             }
         }
 
@@ -87,7 +87,7 @@ namespace BGMHelper
             // The last pattern byte is left out so no shift is ever 0. For "abcab": a=1, b=3, c=2,
             // and every other byte 5.
             for (int i = 0; i < lenFor; i++)
-                skip[(int)sFor[i]] = lenFor - i;
+                skip[sFor[i]] = lenFor - i;
 
             while (k <= sIn.Length - sFor.Length)
             {
@@ -113,11 +113,10 @@ namespace BGMHelper
 
             Int32 rstInt = 0;
             Byte[] buffer = new Byte[2];
-            int k = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out k))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
                 // Little-endian unsigned 16-bit value, range 0–65535. A failed read returns 0.
-                rstInt = (Int32)(buffer[0] + (buffer[1] * 256));
+                rstInt = buffer[0] + buffer[1] * 256;
             }
             return rstInt;
         }
@@ -132,12 +131,11 @@ namespace BGMHelper
 
             Int32 rstInt = 0;
             Byte[] buffer = new Byte[4];
-            int k = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out k))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
                 // Little-endian 32-bit value. In an unchecked context a top byte of 128 or more
                 // wraps to a negative number.
-                rstInt = (Int32)(buffer[0] + ((Int32)(buffer[1] * 256)) + ((Int32)(buffer[2] * 256 * 256)) + ((Int32)(buffer[3] * 256 * 256 * 256)));
+                rstInt = buffer[0] + buffer[1] * 256 + buffer[2] * 256 * 256 + buffer[3] * 256 * 256 * 256;
             }
             return rstInt;
         }
@@ -152,10 +150,9 @@ namespace BGMHelper
 
             Double rstDouble = 0.0;
             Byte[] buffer = new Byte[8];
-            int k = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out k))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
-                rstDouble = (Double)BitConverter.ToDouble(buffer, 0);
+                rstDouble = BitConverter.ToDouble(buffer, 0);
             }
             return rstDouble;
         }
@@ -188,12 +185,7 @@ namespace BGMHelper
                 return false;
             }
 
-            int k = 0;
-            if (ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out k))
-            {
-                return true;
-            }
-            return false;
+            return ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out _);
         }
 
     }

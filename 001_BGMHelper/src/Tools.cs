@@ -62,29 +62,25 @@ namespace BGMHelper
             string databasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Netease\\CloudMusic\\Library\\webdb.dat");
             if (!File.Exists(databasePath))
             {
-                string debugString = $"Tools Init {databasePath} don't exists!";
-                Debug(debugString);
+                Debug($"Tools Init {databasePath} don't exists!");
                 return;
             }
 
             try
             {
-                string connectString = $"data source={databasePath}";
-                cloudMusicConn = new SQLiteConnection(connectString);
+                cloudMusicConn = new SQLiteConnection($"data source={databasePath}");
                 cloudMusicConn.Open();
             }
             catch (Exception e)
             {
-                string debugString = $"Tools Open DataBase Exception:{e.Message}";
-                Debug(debugString);
+                Debug($"Tools Open DataBase Exception:{e.Message}");
                 // Left null, so the next GetLatestCloudSong tries to open it again.
                 cloudMusicConn?.Dispose();
                 cloudMusicConn = null;
             }
 
             string needLog = cloudMusicConn == null ? "is" : "is not";
-            string log = $"Toos cloudMusicConn {needLog} null";
-            Debug(log);
+            Debug($"Toos cloudMusicConn {needLog} null");
         }
         private void ClearCloudMusicHistory()
         {
@@ -156,7 +152,7 @@ namespace BGMHelper
                         }
                         return songName;
                     }
-                };
+                }
             }
             catch (Exception e)
             {
@@ -209,15 +205,10 @@ namespace BGMHelper
             max = max / 1000;
             now = now / 1000;
 
-            int maxm = 0;
-            int maxs = 0;
-            int nowm = 0;
-            int nows = 0;
-
-            maxm = (int)max / 60;
-            maxs = (int)max % 60;
-            nowm = (int)now / 60;
-            nows = (int)now % 60;
+            int maxm = (int)max / 60;
+            int maxs = (int)max % 60;
+            int nowm = (int)now / 60;
+            int nows = (int)now % 60;
 
             return string.Format("({0:00}:{1:00}/{2:00}:{3:00})", nowm, nows, maxm, maxs);
         }

@@ -226,11 +226,7 @@ namespace BGMHelper
                 using HttpWebResponse response = webRequest.GetResponse() as HttpWebResponse;
 
                 using StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8);//防止中文乱码
-                string resultr = sr.ReadToEnd();
-                response.Close();
-                sr.Close();
-
-                return resultr;
+                return sr.ReadToEnd();
             }
             catch (Exception)
             {

@@ -99,19 +99,19 @@ namespace BGMHelper
                     string download = string.Empty;
                     double position = 0;
 
-                    string TempContent = string.Empty;
+                    string content = string.Empty;
                     if (!string.IsNullOrEmpty(download))
                     {
                         //发送下载消息
-                        TempContent = "download=" + download;
+                        content = "download=" + download;
                     }
                     else
                     {
                         //发送进度消息
-                        TempContent = string.Format("position={0}", position);
+                        content = string.Format("position={0}", position);
                     }
 
-                    UpdatePositionInfo(TempContent);
+                    UpdatePositionInfo(content);
                 }
                 catch (Exception)
                 {

@@ -38,12 +38,7 @@ namespace BGMHelper
             .Select(p => p.Split(new string[] { "=" }, StringSplitOptions.RemoveEmptyEntries))
             .Where(p => p.Length == 2)
             .ToList()
-            .ForEach(p =>
-            {
-                var k = p[0];
-                var v = p[1];
-                if(!TryAdd(k, v)) { this[k] = v; }
-            });
+            .ForEach(p => this[p[0]] = p[1]);
         }
     }
 }

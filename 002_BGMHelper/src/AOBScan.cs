@@ -46,25 +46,25 @@ namespace BGMHelper
 
         protected void MemInfo(Process process)
         {
-            IntPtr Base = new IntPtr(0);
+            IntPtr address = IntPtr.Zero;
             while (true)
             {
-                MEMORY_BASIC_INFORMATION MemInfo = new MEMORY_BASIC_INFORMATION();
-                // A return of zero means no region at or above Base, which ends the walk.
-                Int32 MemDump = VirtualQueryEx(process.Handle, Base, out MemInfo, Marshal.SizeOf(MemInfo));
+                MEMORY_BASIC_INFORMATION info = new MEMORY_BASIC_INFORMATION();
+                // A return of zero means no region at or above address, which ends the walk.
+                Int32 result = VirtualQueryEx(process.Handle, address, out info, Marshal.SizeOf(info));
 
-                if (MemDump == 0)
+                if (result == 0)
                 {
                     return;
                 }
 
                 // Keeps only committed regions (0x1000) whose protection lacks the 0x100 flag.
-                if ((MemInfo.State & 0x00001000) != 0 && (MemInfo.Protect & 0x100) == 0)
-                    MemoryRegion.Add(MemInfo);
+                if ((info.State & 0x00001000) != 0 && (info.Protect & 0x100) == 0)
+                    MemoryRegion.Add(info);
 
                 // Advances to the next region, in pointer-sized arithmetic, so a 64-bit address
                 // space is walked too.
-                Base = MemInfo.BaseAddress + MemInfo.RegionSize;
+                address = info.BaseAddress + info.RegionSize;
             }
         }
 
@@ -107,10 +107,7 @@ namespace BGMHelper
             if (process.Id == 0) return 0;
             byte[] value = new byte[2];
             int retInt = 0;
-            int bytesRead = 0;
-            bool readValue = ReadProcessMemory(process.Handle, address, value,
-                (uint)value.Length, out bytesRead);
-            if (readValue)
+            if (ReadProcessMemory(process.Handle, address, value, (uint)value.Length, out _))
             {
                 // Little-endian 16-bit value: bytes 0x34, 0x12 give 0x1234 = 4660. Returns 0 when
                 // the read fails.
@@ -124,10 +121,7 @@ namespace BGMHelper
             if (process.Id == 0) return 0;
             byte[] value = new byte[4];
             int retInt = 0;
-            int bytesRead = 0;
-            bool readValue = ReadProcessMemory(process.Handle, address, value,
-                (uint)value.Length, out bytesRead);
-            if (readValue)
+            if (ReadProcessMemory(process.Handle, address, value, (uint)value.Length, out _))
             {
                 // Little-endian 32-bit value; byte 3 at 0x80 or above overflows int into a
                 // negative number.
@@ -142,11 +136,7 @@ namespace BGMHelper
             if (process.Id == 0) return 0;
             byte[] value = new byte[8];
             double retDec = 0.00;
-            int bytesRead = 0;
-            bool readValue = ReadProcessMemory(process.Handle, address, value,
-
-            (uint)value.Length, out bytesRead);
-            if (readValue)
+            if (ReadProcessMemory(process.Handle, address, value, (uint)value.Length, out _))
             {
                 retDec = BitConverter.ToDouble(value, 0);
             }
@@ -160,14 +150,7 @@ namespace BGMHelper
         {
             using Process process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return false;
-            int bytesRead = 0;
-            bool readValue = ReadProcessMemory(process.Handle, address, data,
-                (uint)data.Length, out bytesRead);
-            if (readValue)
-            {
-                return true;
-            }
-            return false;
+            return ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out _);
         }
     }
 }

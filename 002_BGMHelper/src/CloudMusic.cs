@@ -9,7 +9,7 @@ namespace BGMHelper
     /// </summary>
     public class CloudMusic
     {
-        private static IntPtr Music = IntPtr.Zero;
+        private static IntPtr moduleBase = IntPtr.Zero;
         private static int offset = 0x7F79A0;
         private static AOBScan newscan = null;
         private static int processID = 0;
@@ -27,7 +27,7 @@ namespace BGMHelper
             {
                 processID = process_id;
                 newscan = new AOBScan((uint)process_id);
-                Music = IntPtr.Zero;
+                moduleBase = IntPtr.Zero;
                 downloadLink = null;
             }
             if (downloadLink == null)
@@ -36,7 +36,7 @@ namespace BGMHelper
                 var version = $"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}";
                 try
                 {
-                    using var answer = JsonDocument.Parse(ToolsHelper.HttpGetAsync($"{ToolsHelper.QueryUrl}?action=address&player=cloudmusic&version={version}"));
+                    using var answer = JsonDocument.Parse(ToolsHelper.HttpGet($"{ToolsHelper.QueryUrl}?action=address&player=cloudmusic&version={version}"));
                     var code = answer.RootElement.GetProperty("code").GetInt32();
                     if (code == 0) downloadLink = "";
                     if (code == 1) downloadLink = answer.RootElement.GetProperty("download").GetString();
@@ -52,15 +52,15 @@ namespace BGMHelper
                 message = downloadLink;
                 return 0;
             }
-            if (Music == IntPtr.Zero)
+            if (moduleBase == IntPtr.Zero)
             {
                 foreach (ProcessModule module in Process.GetProcessById(process_id).Modules)
                 {
-                    if (string.Equals(module.ModuleName, "cloudmusic.dll", StringComparison.OrdinalIgnoreCase)) Music = module.BaseAddress;
+                    if (string.Equals(module.ModuleName, "cloudmusic.dll", StringComparison.OrdinalIgnoreCase)) moduleBase = module.BaseAddress;
                 }
-                if (Music == IntPtr.Zero) return 0;
+                if (moduleBase == IntPtr.Zero) return 0;
             }
-            return newscan.GetDouble(Music + offset);
+            return newscan.GetDouble(moduleBase + offset);
         }
     }
 }

@@ -10,7 +10,7 @@ namespace BGMHelper
         /// Blocks on the async calls; any failure or non-success status yields an empty string,
         /// never null.
         /// </summary>
-        public static string HttpGetAsync(string url)
+        public static string HttpGet(string url)
         {
             string resmsg = "";
             try
@@ -24,13 +24,11 @@ namespace BGMHelper
                 else
                 {
                     Console.WriteLine(string.Format("StatusCode：{0}", response.StatusCode));
-                    resmsg = "";
                 }
             }
             catch (Exception e)
             {
-                Console.WriteLine("HttpGetAsync Exception：" + e.Message);
-                resmsg = "";
+                Console.WriteLine("HttpGet Exception：" + e.Message);
             }
             return resmsg;
         }

@@ -14,14 +14,8 @@ namespace BGMHelper
         {
             Environment.GetCommandLineArgs()
                 .Select(p => p.Split('=', StringSplitOptions.RemoveEmptyEntries))
-            .Where(p => p.Length == 2).ToList().ForEach(p =>
-            {
-                var key = p[0];
-                var value = p[1];
-                // A repeated key keeps the last value.
-                if (!TryAdd(key, value))
-                    this[key] = value;
-            });
+            // A repeated key keeps the last value.
+            .Where(p => p.Length == 2).ToList().ForEach(p => this[p[0]] = p[1]);
         }
     }
 }

@@ -164,7 +164,7 @@ namespace BGMHelper
                 byte[] contentBytes = new byte[1024];
                 using (MemoryMappedViewAccessor accessor = processMemory.CreateViewAccessor(0, 1024))
                 {
-                    int bytesRead = accessor.ReadArray(0, contentBytes, 0, contentBytes.Length);
+                    accessor.ReadArray(0, contentBytes, 0, contentBytes.Length);
                     var processInfo = Encoding.UTF8.GetString(contentBytes);
                     if (string.IsNullOrEmpty(processInfo)) return;
                     processInfo=processInfo.Replace("\0","").Trim();

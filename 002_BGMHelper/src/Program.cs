@@ -9,11 +9,11 @@ namespace BGMHelper
         /// </summary>
         static void Main(string[] args)
         {
-            var ags = new AppCommandLineArgs();
+            var argMap = new AppCommandLineArgs();
             int parent_process_id = 0;
-            if(ags.TryGetValue("--parent-process-id",out string p_id))
+            if(argMap.TryGetValue("--parent-process-id",out string parentPid))
             {
-                int.TryParse(p_id, out parent_process_id);
+                int.TryParse(parentPid, out parent_process_id);
             }
             System.Console.WriteLine($"BGMHelper Start With Parent ProcessId:{parent_process_id}");
             PositionChecker.Start(parent_process_id);

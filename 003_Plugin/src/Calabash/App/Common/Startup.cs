@@ -142,10 +142,10 @@ namespace Calabash.App.Common
             {
                 var target_keys = provier.Handklers.Keys.ToList();
                 var local_keys = handlers.Keys.ToList();
-                var all_keys = local_keys.Intersect(target_keys);
-                var new_keyys = target_keys.Except(all_keys).ToList();
+                var common_keys = local_keys.Intersect(target_keys);
+                var new_keyys = target_keys.Except(common_keys).ToList();
 
-                local_keys.Except(all_keys).ToList().ForEach(p =>
+                local_keys.Except(common_keys).ToList().ForEach(p =>
                 {
                     handlers.Remove(p);
                     if (clients.TryRemove(p, out var list))

@@ -18,10 +18,10 @@ namespace Calabash.Common
 
         public string Encrypt(string val)
         {
-            var rets = string.Empty;
+            var result = string.Empty;
             if (string.IsNullOrEmpty(val))
             {
-                return rets;
+                return result;
             }
             using (var aes = new AesManaged())
             {
@@ -36,12 +36,11 @@ namespace Calabash.Common
                         cStream.Write(inputArray, 0, inputArray.Length);
                         cStream.FlushFinalBlock();
 
-                        var rvt = ms.ToArray();
-                        rets = StrToHex(rvt);
+                        result = BytesToHex(ms.ToArray());
                     }
                 }
             }
-            return rets;
+            return result;
         }
 
         public string Decrypt(string val)
@@ -52,7 +51,7 @@ namespace Calabash.Common
             }
             using (var aes = new AesManaged())
             {
-                var inputArray = HexToStr(val);
+                var inputArray = HexToBytes(val);
                 GeneralKeyIv(Key, out var tempKey, out var tempIv);
                 aes.Key = tempKey;
                 aes.IV = tempIv;
@@ -72,17 +71,17 @@ namespace Calabash.Common
 
         private void GeneralKeyIv(string keyStr, out byte[] key, out byte[] iv)
         {
-            byte[] t = Encoding.UTF8.GetBytes(keyStr);
-            key = SHA256.Create().ComputeHash(t);
-            iv = MD5.Create().ComputeHash(t);
+            byte[] keyBytes = Encoding.UTF8.GetBytes(keyStr);
+            key = SHA256.Create().ComputeHash(keyBytes);
+            iv = MD5.Create().ComputeHash(keyBytes);
         }
 
 
-        private string StrToHex(byte[] mStr)
+        private string BytesToHex(byte[] bytes)
         {
-            return BitConverter.ToString(mStr).Replace("-", "");
+            return BitConverter.ToString(bytes).Replace("-", "");
         }
-        private byte[] HexToStr(string mHex)
+        private byte[] HexToBytes(string mHex)
         {
             mHex = mHex.Replace(" ", "");
             if (mHex.Length <= 0) return null;

@@ -19,9 +19,8 @@ namespace Calabash.Common
 
         public override int GetHashCode()
         {
-            var arr = GetCompareValue();
             var hashCode = 17;
-            foreach (var item in arr)
+            foreach (var item in GetCompareValue())
                 hashCode = (hashCode * 23) + (item != null ? item.GetHashCode() : 0);
 
             return hashCode;

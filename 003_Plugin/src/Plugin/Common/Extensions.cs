@@ -46,8 +46,8 @@ namespace Plugin.Common
         /// </summary>
         public static string GetKeyString(this Key key)
         {
-            if (key >= Key.D0 && key <= Key.D9) return ((int)(key - Key.D0)).ToString();
-            if (key >= Key.NumPad0 && key <= Key.NumPad9) return "Num " + (int)(key - Key.NumPad0);
+            if (key >= Key.D0 && key <= Key.D9) return (key - Key.D0).ToString();
+            if (key >= Key.NumPad0 && key <= Key.NumPad9) return "Num " + (key - Key.NumPad0);
             return key.ToString();
         }
     }

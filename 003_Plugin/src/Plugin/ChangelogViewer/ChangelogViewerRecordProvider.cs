@@ -23,9 +23,9 @@ namespace Plugin.ChangelogViewer
         /// <summary>
         /// Replaces the held setting before saving; the base save skips a null setting.
         /// </summary>
-        public void SaveRecordDateTime(ChangelogViewerRecord recordDateTime)
+        public void SaveRecordDateTime(ChangelogViewerRecord record)
         {
-            this.setting = recordDateTime;
+            this.setting = record;
             Save();
         }
 

@@ -118,8 +118,7 @@ namespace Plugin.ChangelogViewer
                 window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 (window.DataContext as ChangelogViewerViewModel).Title = title ?? string.Empty;
                 var viewModel = window.DataContext as ChangelogViewerViewModel;
-                var changelogContent = await GetMdContent();
-                viewModel.ChangelogContent = changelogContent;
+                viewModel.ChangelogContent = await GetMdContent();
                 viewModel = null;
                 // The window is built and filled first, then held back five seconds before it is
                 // shown.

@@ -70,18 +70,18 @@ namespace Calabash.UI
             // Every command reaching here was created in Regist as a RoutedUICommand, so the cast
             // does not yield null.
             var name = (e.Command as RoutedUICommand).Name;
-            if (consumers.TryGetValue(name, out var key))
+            if (consumers.TryGetValue(name, out var consumer))
             {
-                key.CanExecute(sender, e);
+                consumer.CanExecute(sender, e);
             }
         }
 
         private void Exectued(object sender, ExecutedRoutedEventArgs e)
         {
             var name = (e.Command as RoutedUICommand).Name;
-            if (consumers.TryGetValue(name, out var key))
+            if (consumers.TryGetValue(name, out var consumer))
             {
-                key.Executed(sender, e);
+                consumer.Executed(sender, e);
             }
         }
 

@@ -30,8 +30,7 @@ namespace Calabash.UI.Converters
 
             try
             {
-                var value2 = Spring.Expressions.ExpressionEvaluator.GetValue(value, expression);
-                value = value2;
+                value = Spring.Expressions.ExpressionEvaluator.GetValue(value, expression);
             }
             catch
             {
@@ -55,8 +54,7 @@ namespace Calabash.UI.Converters
 
             try
             {
-                var value2 = Spring.Expressions.ExpressionEvaluator.GetValue(value, expression);
-                value = value2;
+                value = Spring.Expressions.ExpressionEvaluator.GetValue(value, expression);
             }
             catch
             {

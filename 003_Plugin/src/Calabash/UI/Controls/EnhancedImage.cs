@@ -466,8 +466,7 @@ namespace Calabash.UI.Controls
                 // 服务器返回304表示缓存仍然有效
                 if (response.StatusCode == HttpStatusCode.NotModified)
                 {
-                    var stream = await LoadImageFromFileAsync(cacheFile);
-                    return (true, stream);
+                    return (true, await LoadImageFromFileAsync(cacheFile));
                 }
             }
             catch (Exception)

@@ -146,7 +146,7 @@ namespace Calabash.UI.Controls
 
         private void CreateBehavior()
         {
-            var fontSize = GetTitleBarFontSize();
+            var titleBarHeight = GetTitleBarHeight();
             // Falls back to a fixed dark brush when the theme does not define
             // MessageBoxTitleBarBackground.
             var barBackground = TryFindResource("MessageBoxTitleBarBackground") as Brush ?? new SolidColorBrush(Color.FromArgb(255, 41, 41, 43));
@@ -163,7 +163,7 @@ namespace Calabash.UI.Controls
 
             var behavior = new CustomTitleBar
             {
-                TitleBarHeigth = (uint)fontSize,
+                TitleBarHeigth = (uint)titleBarHeight,
                 BarBackground = barBackground
             };
             behavior.Title = messageSp;
@@ -174,12 +174,12 @@ namespace Calabash.UI.Controls
         }
 
         /// <summary>
-        /// Despite its name, this returns the title bar height: the int resource
-        /// MessageBoxTitleBarHeight, or 38 when that resource is absent or not an int.
+        /// The title bar height: the int resource MessageBoxTitleBarHeight, or 38 when that
+        /// resource is absent or not an int.
         /// </summary>
-        private int GetTitleBarFontSize()
+        private int GetTitleBarHeight()
         {
-            int fontSize = 38;
+            int titleBarHeight = 38;
             try
             {
                 var height = TryFindResource("MessageBoxTitleBarHeight");
@@ -187,14 +187,14 @@ namespace Calabash.UI.Controls
 
                 if (height is int)
                 {
-                    fontSize = (int)height;
+                    titleBarHeight = (int)height;
                 }
             }
             catch
             {
             }
 
-            return fontSize;
+            return titleBarHeight;
         }
 
         private System.Windows.Data.Binding CreateBinding(string propName)

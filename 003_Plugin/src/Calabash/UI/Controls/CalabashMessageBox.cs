@@ -157,8 +157,7 @@ namespace Calabash.UI.Controls
             var title = titleBlock == null ? new TextBlock() : new TextBlock() { Style = titleBlock };
             // The title text binds to this window's Caption through an ancestor lookup, so it
             // follows later changes to Caption.
-            var titleBinding = CreateBinding("Caption");
-            title.SetBinding(TextBlock.TextProperty, titleBinding);
+            title.SetBinding(TextBlock.TextProperty, CreateBinding("Caption"));
             messageSp.Children.Add(title);
 
             var behavior = new CustomTitleBar
@@ -167,8 +166,7 @@ namespace Calabash.UI.Controls
                 BarBackground = barBackground
             };
             behavior.Title = messageSp;
-            var closeButton = GetControlButton("close");
-            behavior.CloseButton = closeButton;
+            behavior.CloseButton = GetControlButton("close");
 
             Interaction.GetBehaviors(this).Add(behavior);
         }

@@ -47,8 +47,7 @@ namespace Plugin.Services
         {
             return await Task.Run(() =>
             {
-                T res = settingProvider.LoadSettings();
-                return res ?? this.GetDefaultSetting();
+                return settingProvider.LoadSettings() ?? this.GetDefaultSetting();
             });
         }
 

@@ -168,8 +168,7 @@ namespace Plugin.Services
         /// </summary>
         public Task<bool> VerifyObsStartup()
         {
-            var provider = this.browserSourceSettingProvider;
-            if (provider is IOBSPlusBrowserSourceSettingProvider obsPlusProvider)
+            if (this.browserSourceSettingProvider is IOBSPlusBrowserSourceSettingProvider obsPlusProvider)
             {
                 return Task.Run(() =>
                 {

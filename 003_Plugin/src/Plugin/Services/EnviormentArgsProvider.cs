@@ -23,8 +23,7 @@ namespace Plugin.Services
         private bool GetIsDouyinPlugin(IAppCommandLineArgs args)
         {
             // Exact, case-sensitive match on the app name value.
-            var isargsDetect = args.TryGetValue("--app-name", out var val) && val =="douyin_plugin";
-             return isargsDetect;
+            return args.TryGetValue("--app-name", out var val) && val =="douyin_plugin";
         }
 
         private bool GetDebug(IAppCommandLineArgs args)

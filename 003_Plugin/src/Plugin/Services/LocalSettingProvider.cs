@@ -56,8 +56,7 @@ namespace Plugin.Services
             // need the caller's synchronization context.
             Task.Run(() =>
             {
-                var res = this.LoadSettingFromFile().Result;
-                this.setting = res ?? GetDefaultSetting();
+                this.setting = this.LoadSettingFromFile().Result ?? GetDefaultSetting();
             }).Wait();
         }
 

@@ -61,8 +61,7 @@ namespace Plugin.Services
         {
             try
             {
-                var message = this.GetReportMessage(action);
-                await Report(message);
+                await Report(this.GetReportMessage(action));
             }
             catch (Exception err)
             {
@@ -115,7 +114,7 @@ namespace Plugin.Services
             var response = await client.PostAsync(this.url, paramContent);
             response.EnsureSuccessStatusCode();
 
-            var content = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
 
             return true;
         }

@@ -401,10 +401,9 @@ namespace Plugin.Services
                 {"cmd",ObsPlusCommandsResource.ResolutionRequest},
                 {"data",null }
             };
-            var task = SendData(package, CancellationToken.None);
             // Blocks on the send, and the returned value reflects only whether the send succeeded;
             // the resolution itself arrives later in VideoInfoMessageHandler.
-            return task.Result;
+            return SendData(package, CancellationToken.None).Result;
         }
 
         private void VideoInfoMessageHandler(Package package)
@@ -486,8 +485,7 @@ namespace Plugin.Services
             }
             if (package.Command == "who")
             {
-                var who = BridgeMessageHelper.ConvertToWho(package);
-                this.who = who;
+                this.who = BridgeMessageHelper.ConvertToWho(package);
                 ready_event.Set();
                 return;
             }
@@ -542,8 +540,7 @@ namespace Plugin.Services
                 {"cmd","add_source" },
                 { "data",source_id_list.ToArray() }
             };
-            var task = SendData(package, CancellationToken.None);
-            return task.Result;
+            return SendData(package, CancellationToken.None).Result;
         }
 
         public bool WaitReady(TimeSpan? timeout = null)
@@ -575,8 +572,7 @@ namespace Plugin.Services
                 { "target_source_ids",new string[] { source_id} },
                 { "data", data }
             };
-            var task = SendData(package, CancellationToken.None);
-            return task.Result;
+            return SendData(package, CancellationToken.None).Result;
         }
 
         public void CreateSource(string sourceId)
@@ -586,9 +582,8 @@ namespace Plugin.Services
                 {"cmd","add_source" },
                 { "data",new string[] { sourceId } }
             };
-            var task = SendData(package, CancellationToken.None);
             // The send result is discarded, so a failed add is not reported to the caller.
-            var taskResult = task.Result;
+            _ = SendData(package, CancellationToken.None).Result;
         }
 
         public void SetFromJson(string sourceId, string json)
@@ -608,8 +603,7 @@ namespace Plugin.Services
                 { "target_source_ids",new string[] { source_id} },
                 { "data", url }
             };
-            var task = SendData(package, CancellationToken.None);
-            return task.Result;
+            return SendData(package, CancellationToken.None).Result;
         }
 
         /// <summary>

@@ -39,8 +39,7 @@ namespace Plugin.Services
 
         public override ISysSetting GetDefaultSetting()
         {
-            var setting = new SysSetting(null, defaultHotKeyEnabled);
-            return setting;
+            return new SysSetting(null, defaultHotKeyEnabled);
         }
 
         /// <summary>
@@ -60,8 +59,7 @@ namespace Plugin.Services
 
         protected override async Task<ISysSetting> LoadSettingFromFile()
         {
-            var setting = await base.LoadFile<SysSetting>();
-            return setting;
+            return await base.LoadFile<SysSetting>();
         }
 
         public void SetHotKeyEnabledWhenStart(bool value)

@@ -154,8 +154,7 @@ namespace Plugin.Services
         /// </summary>
         private void RemoveCurrentThemeResource(Collection<ResourceDictionary> mergedResouces)
         {
-            var newTheme = theme.Name;
-            var (defaultItem, customerItem) = GetTheme(newTheme);
+            var (defaultItem, customerItem) = GetTheme(theme.Name);
             if (defaultItem == null) {
                 return;
             }

@@ -104,7 +104,7 @@ namespace Plugin.Services
                                         continue;
                                     default:
                                         continue;
-                                };
+                                }
                             }
                         }
                     }

@@ -172,14 +172,14 @@ namespace Plugin.Services
             {
                 return Task.Run(() =>
                 {
-                    var yes = false;
+                    var connectError = false;
                     // Polls every 50 ms with no upper limit; it ends only on a connection error or
                     // readiness.
-                    while (!yes)
+                    while (!connectError)
                     {
                         if (obsPlusProvider.IsConnectError)
                         {
-                            yes = true;
+                            connectError = true;
                             break;
                         }
                         else if (this.browserSourceSettingProvider.WaitReady(TimeSpan.FromMilliseconds(50)))
@@ -187,7 +187,7 @@ namespace Plugin.Services
                             break;
                         }
                     }
-                    return yes;
+                    return connectError;
                 });
             }
             return Task.FromResult(false);
@@ -210,14 +210,14 @@ namespace Plugin.Services
                 {
                     return false;
                 }
-                bool yes;
+                bool sourceExist;
                 lock (this.sourceRegisterList)
-                    yes = this.SourceIsExist(this.sourceRegisterList);
+                    sourceExist = this.SourceIsExist(this.sourceRegisterList);
                 var count = 0;
                 // With the pre-increment this gives at most 9 retries of 100 ms.
-                while (!yes && (++count) < 10)
+                while (!sourceExist && (++count) < 10)
                 {
-                    yes = this.SourceIsExist(this.browserSourceSettingProvider.GetSourceList());
+                    sourceExist = this.SourceIsExist(this.browserSourceSettingProvider.GetSourceList());
                     Thread.Sleep(100);
                 }
                 this.SourceSettingReset?.Invoke(this, EventArgs.Empty);

@@ -626,11 +626,11 @@ namespace Plugin.Services
         /// </summary>
         public IEnumerable<ISourceRegister> GetSourceList()
         {
-            var t = new ISourceRegister[0];
+            var empty_list = new ISourceRegister[0];
             // With no known port there is no bridge to ask, so an empty list is returned.
             if (server_port <= 0)
             {
-                return t;
+                return empty_list;
             }
             var api_path = $"http://127.0.0.1:{server_port}/api/bridge?id={plugin_id}&role=plugin_source";
             try
@@ -639,14 +639,14 @@ namespace Plugin.Services
                 var response = http_client.GetAsync(api_path).Result;
                 if (!response.IsSuccessStatusCode)
                 {
-                    return t;
+                    return empty_list;
                 }
                 var start_json_obj = JsonConvert.DeserializeObject<JObject>(response.Content.ReadAsStringAsync().Result);
                 var start_bridge_dto = BridgeMessageHelper.ConvertToRegistList(start_json_obj);
                 return start_bridge_dto.OfType<ISourceRegister>().ToList();
             }
             catch (Exception) { }
-            return t;
+            return empty_list;
         }
     }
 

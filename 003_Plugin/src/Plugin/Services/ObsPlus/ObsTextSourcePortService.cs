@@ -86,8 +86,7 @@ namespace Plugin.Services.ObsPlus
             {
                 using (MemoryMappedViewStream stream = map.CreateViewStream())
                 {
-                    var len = new BinaryReader(stream).ReadInt32();
-                    return len;
+                    return new BinaryReader(stream).ReadInt32();
                 }
             }
         }

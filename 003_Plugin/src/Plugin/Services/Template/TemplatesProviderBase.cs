@@ -28,8 +28,7 @@ namespace Plugin.Services.Template
         {
             // ConfigureAwait(false) keeps the continuation off the UI thread, since construction
             // may run there.
-            var configuation = await GetTemplateConfiguation().ConfigureAwait(false);
-            Configuation = configuation;
+            Configuation = await GetTemplateConfiguation().ConfigureAwait(false);
             // Set even when the download failed, so waiters wake up and find a null Configuation.
             readyEvent.Set();
         }

@@ -333,19 +333,19 @@ namespace Plugin.UI
       var h = workingArea.Height / dpi.DpiScaleY;
       if (mainWindow.Width > w)
       {
-        mainWindow.Width = (double)w;
+        mainWindow.Width = w;
       }
       if (mainWindow.Height > h)
       {
-        mainWindow.Height = (double)h;
+        mainWindow.Height = h;
       }
       if (mainWindow.MinWidth > w)
       {
-        mainWindow.MinWidth = (double)w;
+        mainWindow.MinWidth = w;
       }
       if (mainWindow.MinHeight > h)
       {
-        mainWindow.MinHeight = (double)h;
+        mainWindow.MinHeight = h;
       }
     }
 

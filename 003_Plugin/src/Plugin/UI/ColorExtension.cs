@@ -31,7 +31,7 @@ namespace Plugin.UI
     public static Color ConvertToColor(this string colorString)
     {
       var convert = ColorConverter.ConvertFromString(colorString);
-      return convert == null ? (Color)Colors.White : (Color)convert;
+      return convert == null ? Colors.White : (Color)convert;
     }
   }
 }

@@ -195,7 +195,6 @@ namespace Plugin.UI
         // Activate above; waiting any longer would block the thread that would raise it.
         var isActived = actived.WaitOne(0);
         MainWindow.Activated -= on_actived;
-        actived.Dispose();
         return isActived;
       }
     }

@@ -85,8 +85,8 @@ namespace Plugin.UI
     /// </summary>
     private void OnStatupProgress(int total, int completed)
     {
-      var cm = (double)completed / (double)total;
-      var progress = cm * 90 + 9;
+      var fraction = (double)completed / (double)total;
+      var progress = fraction * 90 + 9;
       startupController.Process((int)progress);
     }
 
@@ -270,8 +270,8 @@ namespace Plugin.UI
           {
             // Polls every 2 seconds; if the process list cannot be read, the app shuts down as
             // though the streaming program had exited.
-            var process = System.Diagnostics.Process.GetProcesses().ToList();
-            var exist = process.Any(x => x.Id == obsPid);
+            var processes = System.Diagnostics.Process.GetProcesses().ToList();
+            var exist = processes.Any(x => x.Id == obsPid);
             if (!exist)
             {
               logger.Debug("OBS Shutdown With Process Kill!");
@@ -324,8 +324,8 @@ namespace Plugin.UI
       var mainWindow = MainWindow;
       // The screen is chosen by the window's top-left corner, so a window spanning two monitors is
       // clamped to the one holding that corner.
-      var src = mainWindow.PointToScreen(new Point(0, 0));
-      var workingArea = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)src.X, (int)src.Y)).WorkingArea;
+      var topLeft = mainWindow.PointToScreen(new Point(0, 0));
+      var workingArea = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)topLeft.X, (int)topLeft.Y)).WorkingArea;
       // The working area is in pixels and the window in device-independent units.
       var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(mainWindow);
       var w = workingArea.Width / dpi.DpiScaleX;

@@ -21,11 +21,11 @@ namespace Plugin.UI
             var version = string.Empty;
             if (args.TryGetValue("--obs-version", out string obsVersion))
             {
-                var _int = int.Parse(obsVersion);
+                var packedVersion = int.Parse(obsVersion);
 
-                var main = _int >> 24;
-                var major = (_int >> 16) & 0xFF;
-                var minor = _int & 0xFFFF;
+                var main = packedVersion >> 24;
+                var major = (packedVersion >> 16) & 0xFF;
+                var minor = packedVersion & 0xFFFF;
 
                 version = $"{main}.{major}.{minor}";
             }

@@ -120,7 +120,7 @@ namespace Plugin.UI.Behaviors
         /// <summary>
         /// Defaults to false; the change callback applies or removes the blur.
         /// </summary>
-        public static readonly DependencyProperty IsBlurProperty = DependencyProperty.RegisterAttached("IsBlur", typeof(bool), typeof(AttacheProperties), new PropertyMetadata(false, OnPropertyChanged));
+        public static readonly DependencyProperty IsBlurProperty = DependencyProperty.RegisterAttached("IsBlur", typeof(bool), typeof(AttacheProperties), new PropertyMetadata(false, OnIsBlurChanged));
 
         /// <summary>
         /// 设置宽度与父级相同
@@ -486,7 +486,7 @@ namespace Plugin.UI.Behaviors
         /// Sets or clears the element's Effect outright, so any other effect assigned to it is
         /// replaced or removed.
         /// </summary>
-        private static void OnPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnIsBlurChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is UIElement element)
             {

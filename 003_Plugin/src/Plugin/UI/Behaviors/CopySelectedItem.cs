@@ -39,12 +39,11 @@ namespace Plugin.UI.Behaviors
                 // nothing.
                 if (_selector.SelectedItem is IAppLog item)
                 {
-                    var hex = item.Content;
                     // Clipboard access can throw when another process holds the clipboard;
                     // failures are dropped so a key press never crashes the view.
                     try
                     {
-                        Clipboard.SetText(hex);
+                        Clipboard.SetText(item.Content);
                     }
                     catch (Exception)
                     {

@@ -270,10 +270,7 @@ namespace Plugin.UI.Behaviors
             }
             // lastException is null only when no attempt failed, meaning the loop never ran or was
             // cancelled first. Then null is returned instead of throwing.
-            if (lastException == null)
-            {
-            }
-            else
+            if (lastException != null)
             {
                 throw lastException;
             }

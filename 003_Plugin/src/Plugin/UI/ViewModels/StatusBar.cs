@@ -8,7 +8,7 @@ using System;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
-using IViewModel = Plugin.Abstract.ViewModels.IStatusBar;
+using IStatusBar = Plugin.Abstract.ViewModels.IStatusBar;
 
 namespace Plugin.UI.ViewModels
 {
@@ -16,7 +16,7 @@ namespace Plugin.UI.ViewModels
     /// Status bar showing version text and help links loaded from the help URL provider.
     /// </summary>
     [Calabash.Common.Inject(LifetimeType.InstancePerDependency, typeof(Calabash.UI.Common.IViewModel), "plugin.window.StateBar")]
-    internal class StatusBar : ViewModel, IViewModel
+    internal class StatusBar : ViewModel, IStatusBar
     {
         private readonly IHelpUrlConfigProvider resourceProvider;
         private Resource resource;

@@ -34,9 +34,8 @@ namespace Plugin.UI.ViewModels
             this.isNotDouyin = !args.IsDouyinPlugin;
             this.isDebug = args.IsDebugEnabled;
 
-            int major;
+            int major = Version.Major;
             int minor = Version.Minor;
-            major = Version.Major;
             int patch = Version.Build;
             // The version number is shown only in debug mode or outside the Douyin plugin; for
             // version 2.5.13 the text reads with 2.5.13, with the revision dropped.

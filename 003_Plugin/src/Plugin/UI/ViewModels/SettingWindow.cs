@@ -16,7 +16,6 @@ namespace Plugin.UI.ViewModels
         public virtual void SetWindow(Window value)
         {
             this.window = value;
-            return;
         }
 
         public Window OwnerWindow

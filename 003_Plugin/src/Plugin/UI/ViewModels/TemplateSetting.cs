@@ -194,13 +194,13 @@ namespace Plugin.UI.ViewModels
         protected virtual void InitTemplates()
         {
             this.templateService.WaitReady();
-            var configurations = this.GetTemplateConfiguation(out var template);
-            if (configurations != null)
+            var configuration = this.GetTemplateConfiguation(out var template);
+            if (configuration != null)
             {
                 // Only online templates are kept; this is a lazy query, so Convert2TemplateView
                 // runs again each time it is enumerated.
-                this.configTemplates = configurations.Templates?.Select(Convert2TemplateView).Where(t => t.Online);
-                var categories = configurations.Categories?.Select(t => TemplateCategory.Create(t));
+                this.configTemplates = configuration.Templates?.Select(Convert2TemplateView).Where(t => t.Online);
+                var categories = configuration.Categories?.Select(t => TemplateCategory.Create(t));
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     if (categories == null)
@@ -239,11 +239,11 @@ namespace Plugin.UI.ViewModels
                 var width = currentTemplate.DefaultSize.Width;
                 var height = currentTemplate.DefaultSize.Height;
 
-                var defaultSize = this.Size;
-                if (defaultSize != null)
+                var currentSize = this.Size;
+                if (currentSize != null)
                 {
-                    width = defaultSize.Width;
-                    height = defaultSize.Height;
+                    width = currentSize.Width;
+                    height = currentSize.Height;
                 }
 
                 this.obsSourceService.SetSource(templateConfiguation.SourceId, url, width, height);
@@ -434,10 +434,10 @@ namespace Plugin.UI.ViewModels
                 .ForEach(this._templates.Add);
             // Keeps the selection pointing at the instance in the new filtered list when the
             // current template is still in it; currentTemplate must not be null.
-            var temp = this._templates.FirstOrDefault(t => t.Id == this.currentTemplate.Id);
-            if (temp != null)
+            var matchingTemplate = this._templates.FirstOrDefault(t => t.Id == this.currentTemplate.Id);
+            if (matchingTemplate != null)
             {
-                this.currentTemplate = temp;
+                this.currentTemplate = matchingTemplate;
             }
 
             this.TriggerPropertyChanged(nameof(this.CurrentTemplate));

@@ -50,16 +50,16 @@ namespace bgm.Common
             IntPtr address = new IntPtr();
             while (true)
             {
-                MEMORY_BASIC_INFORMATION memInfo = new MEMORY_BASIC_INFORMATION();
+                MEMORY_BASIC_INFORMATION info = new MEMORY_BASIC_INFORMATION();
 
-                if (VirtualQueryEx(process.Handle, address, out memInfo, Marshal.SizeOf(memInfo)) == 0)
+                if (VirtualQueryEx(process.Handle, address, out info, Marshal.SizeOf(info)) == 0)
                     break;
 
                 //扫描只需扫描用过的.
-                if((memInfo.State & 0x1000)!=0 && (memInfo.Protect & 0x100) ==0)
-                    MemoryRegion.Add(memInfo);
+                if((info.State & 0x1000)!=0 && (info.Protect & 0x100) ==0)
+                    MemoryRegion.Add(info);
 
-                address = memInfo.BaseAddress + memInfo.RegionSize;
+                address = info.BaseAddress + info.RegionSize;
             }
         }
 
@@ -109,8 +109,7 @@ namespace bgm.Common
             byte[] buffer = new byte[2];
 
             int result = 0;
-            int TotalMemRead = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out TotalMemRead))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
                 result = buffer[0] + buffer[1] * 0x100;
             }
@@ -130,8 +129,7 @@ namespace bgm.Common
             byte[] buffer = new byte[4];
 
             int result = 0;
-            int TotalMemRead = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out TotalMemRead))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
                 result = buffer[0] + buffer[1] * 0x100 + buffer[2] * 0x100 * 0x100 + buffer[3] * 0x100 * 0x100 * 0x100;
             }
@@ -147,8 +145,7 @@ namespace bgm.Common
             byte[] buffer = new byte[8];
 
             double result = 0;
-            int TotalMemRead = 0;
-            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out TotalMemRead))
+            if (ReadProcessMemory(process.Handle, address, buffer, (uint)buffer.Length, out _))
             {
                 result = BitConverter.ToDouble(buffer, 0);
             }
@@ -165,13 +162,7 @@ namespace bgm.Common
             using var process = Process.GetProcessById((int)ProcessID);
             if (process.Id == 0) return false;
 
-            int TotalMemRead = 0;
-            if (ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out TotalMemRead))
-            {
-                return true;
-            }
-
-            return false;
+            return ReadProcessMemory(process.Handle, address, data, (uint)data.Length, out _);
         }
 
     }

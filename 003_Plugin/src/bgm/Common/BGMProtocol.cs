@@ -244,10 +244,7 @@ namespace bgm.Common
 
                 using HttpWebResponse httpWebResponse = httpWebRequest.GetResponse() as HttpWebResponse;
                 using StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
-                String json = streamReader.ReadToEnd();
-                httpWebResponse.Close();
-                streamReader.Close();
-                return json;
+                return streamReader.ReadToEnd();
             }
             catch (Exception)
             {

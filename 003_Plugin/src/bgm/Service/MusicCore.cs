@@ -111,8 +111,7 @@ namespace bgm.Service
                     }
                     catch (Exception ex)
                     {
-                        string msg = "MusicCore Start Exception：" + ex.Message;
-                        logger.Error(msg);
+                        logger.Error("MusicCore Start Exception：" + ex.Message);
                     }
 
                     Thread.Sleep(500);

@@ -37,8 +37,7 @@ namespace bgm.Service
             }
             try
             {
-                string connectionString = "data source=" + path;
-                cloudMusicConn = new SQLiteConnection(connectionString);
+                cloudMusicConn = new SQLiteConnection("data source=" + path);
                 cloudMusicConn.Open();
             }
             catch (Exception ex)
@@ -69,7 +68,6 @@ namespace bgm.Service
                                 sQLiteCommand.Parameters.AddWithValue("@id", cloudMusicSongId);
                                 int deletedCount = sQLiteCommand.ExecuteNonQuery();
                                 logger.Debug($"Clear CloudMusic History {deletedCount} Rows");
-                                sQLiteCommand.Dispose();
                             }
                         }
                         catch (Exception ex)
@@ -106,8 +104,6 @@ namespace bgm.Service
                         cloudMusicSongId = reader.GetString(1);
                         song = reader.GetString(2);
                     }
-                    sQLiteCommand.Dispose();
-                    reader.Close();
                     return song;
                 }
             }

@@ -108,8 +108,7 @@ namespace bgm.UI
             }
             catch (Exception ex)
             {
-                string errMsg = "ReadArgs Exception：" + ex.Message;
-                logger.Error(errMsg);
+                logger.Error("ReadArgs Exception：" + ex.Message);
             }
         }
 
@@ -379,8 +378,7 @@ namespace bgm.UI
                 }
                 catch (Exception ex)
                 {
-                    string errMsg = "CreateMainWindow Exception：" + ex.Message + " - " + ex.StackTrace;
-                    logger.Error(errMsg);
+                    logger.Error("CreateMainWindow Exception：" + ex.Message + " - " + ex.StackTrace);
                 }
             });
         }
@@ -398,8 +396,7 @@ namespace bgm.UI
                 }
                 catch (Exception ex)
                 {
-                    string errMsg = "CreateNotifyIcon Exception：" + ex.Message + " - " + ex.StackTrace;
-                    logger.Error(errMsg);
+                    logger.Error("CreateNotifyIcon Exception：" + ex.Message + " - " + ex.StackTrace);
                 }
             });
         }

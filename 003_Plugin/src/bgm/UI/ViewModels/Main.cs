@@ -265,8 +265,7 @@ namespace bgm.UI.ViewModels
             }
             catch (System.Exception ex)
             {
-                string strErr = "LoadLocalConfig Exception：" + ex.Message;
-                logger.Error(strErr);
+                logger.Error("LoadLocalConfig Exception：" + ex.Message);
             }
         }
         /// <summary>
@@ -379,14 +378,14 @@ namespace bgm.UI.ViewModels
                 // Gives the killed processes time to exit before the relaunch.
                 System.Threading.Thread.Sleep(500);
 
-                using var key1 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE");
-                using var key2 = key1.OpenSubKey("ByteDance");
-                if (key2 != null)
+                using var softwareKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE");
+                using var byteDanceKey = softwareKey.OpenSubKey("ByteDance");
+                if (byteDanceKey != null)
                 {
-                    using var key3 = key2.OpenSubKey("Soda Music");
-                    if (key3 != null)
+                    using var sodaMusicKey = byteDanceKey.OpenSubKey("Soda Music");
+                    if (sodaMusicKey != null)
                     {
-                        var location = key3.GetValue("InstallDir") as string;
+                        var location = sodaMusicKey.GetValue("InstallDir") as string;
                         logger.Debug("SodaMusic Launch Directory:" + location);
 
                         string strLauncherName = "SodaMusicLauncher.exe";
@@ -416,13 +415,11 @@ namespace bgm.UI.ViewModels
                                     // interop calls can overwrite the last error.
                                     int nCode = Marshal.GetLastWin32Error();
                                     var message = new System.ComponentModel.Win32Exception(nCode).Message;
-                                    string strLog = string.Format("CreateProcess Error Code:{0}, Error Message:{1}", nCode, message);
-                                    logger.Debug(strLog);
+                                    logger.Debug(string.Format("CreateProcess Error Code:{0}, Error Message:{1}", nCode, message));
                                 }
                                 catch (Exception ex2)
                                 {
-                                    string strErr = "CreateProcess GetLastWin32Error Exception:" + ex2.Message;
-                                    logger.Error(strErr);
+                                    logger.Error("CreateProcess GetLastWin32Error Exception:" + ex2.Message);
                                 }
                             }
                             else
@@ -444,8 +441,7 @@ namespace bgm.UI.ViewModels
             }
             catch (Exception ex)
             {
-                string strErr = "Restart SodaMusic Exception:" + ex.Message + "-" + ex.StackTrace;
-                logger.Error(strErr);
+                logger.Error("Restart SodaMusic Exception:" + ex.Message + "-" + ex.StackTrace);
             }
         }
 
